@@ -1,4 +1,5 @@
 using System;
+using SymeZa.AirTunes.Client;
 using System.Net;
 using System.Net.Sockets;
 using SymeZa.AirTunes.Server.IPNetworking;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using SymeZa.AirTunes.Client.Util;
+using SymeZa.AirTunes.Client.Utils;
 
 namespace SymeZa.AirTunes.Client.Alac
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Net;
 using SymeZa.AirTunes.Client.Stats;
 
-using SymeZa.AirTunes.Client.Util;
+using SymeZa.AirTunes.Client.Utils;
 
 namespace SymeZa.AirTunes.Client.Rtp
 {

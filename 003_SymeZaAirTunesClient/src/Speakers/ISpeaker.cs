@@ -3,21 +3,6 @@ using System.Net.Sockets;
 
 namespace SymeZa.AirTunes.Client.Speakers
 {
-	public class SpeakerCabinetEventArgs : EventArgs
-  {
-    private Speaker mSpeaker;
-
-    public SpeakerCabinetEventArgs(Speaker newSpeaker)
-    {
-      mSpeaker = newSpeaker;
-    }
-
-    public Speaker Speaker
-    {
-      get { return mSpeaker; }
-    }
-  }
-
   /// <summary>
   /// Holds the local speaker and any remote speakers found by Zeroconf browsing. Nothing is listed
   /// or browsed until Start.
@@ -148,7 +133,7 @@ namespace SymeZa.AirTunes.Client.Speakers
 
 			lock (mSpeakers) {
         if (!mSpeakers.Contains(speaker)) {
-          if (speaker.SpeakerType == SpeakerType.SpeakerLocal) {
+          if (speaker.SpeakerType == SpeakerType.Local) {
             // The local speaker is always kept at index 0, and remote speakers follow in the order
             // they were found.
             mSpeakers.Insert(0, speaker);

@@ -15,7 +15,7 @@ using SymeZa.AirTunes.Client;
 using SymeZa.AirTunes.Client.Rtp;
 using SymeZa.AirTunes.Client.Utils;
 using SymeZa.AirTunes.Client.Stats;
-using SymeZa.AirTunes.Client.PList;
+using SymeZa.AirTunes.Server.PList;
 using SymeZa.AirTunes.Client.Rtsp;
 using SymeZa.AirTunes.Client.IPNetworking;
 

@@ -1,4 +1,5 @@
 using System;
+using SymeZa.AirTunes.Client;
 using System.Threading;
 
 namespace SymeZa.AirTunes.Server.IPNetworking

@@ -1,4 +1,5 @@
 using System;
+using SymeZa.AirTunes.Client;
 using System.IO;
 using System.Threading;
 using System.Net.Sockets;
