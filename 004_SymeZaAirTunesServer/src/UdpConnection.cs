@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using SymeZa.AirTunes.Server.IPNetworking;
 using System.Threading;
+using SymeZa.AirTunes.Server.Rtsp;
 
 namespace SymeZa.AirTunes.Server
 {

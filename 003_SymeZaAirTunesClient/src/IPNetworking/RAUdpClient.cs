@@ -83,9 +83,13 @@ namespace SymeZa.AirTunes.Client.IPNetworking
 				
 				try
 				{
+					// Mono shares addresses by default; a port already taken must be refused, so
+					// that the caller falls back to a free one.
+					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
 					// Bind to all interfaces
 					socket.Bind(localEndpoint);
-					
+					// With port 0 the system picks the port, so the bound endpoint is read back.
+					localEndpoint = (IPEndPoint)socket.LocalEndPoint;
 				}
 				catch(SocketException)
 				{

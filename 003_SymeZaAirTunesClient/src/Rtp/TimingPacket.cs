@@ -48,6 +48,15 @@ namespace SymeZa.AirTunes.Client.Rtp
 			mSendTime.Fraction = BitConverter.ToUInt32(packetData, 28);
 		}
 
+		/// <summary>
+		/// A timing request, stamped with the time it is sent.
+		/// </summary>
+		public TimingPacket(RtpHeader header, RtpTimeField sentTime)
+		{
+			mRTPHeader = header;
+			mSendTime = sentTime;
+		}
+
 		#region Public Properties
 
 		public Byte[] PacketData

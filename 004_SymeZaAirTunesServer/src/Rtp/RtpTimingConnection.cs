@@ -1,5 +1,6 @@
 using System;
 using SymeZa.AirTunes.Client;
+using SymeZa.AirTunes.Client.Rtp;
 using System.Net.Sockets;
 using SymeZa.AirTunes.Server.IPNetworking;
 using System.Net;
@@ -24,7 +25,7 @@ namespace SymeZa.AirTunes.Server.Rtp
 
 		protected override void HandlePacket( RtpHeader header, byte[] packetData )
 		{
-			RtpTimingPacket timingPacket = RtpTimingPacket.PacketFromData( header, packetData );
+			TimingPacket timingPacket = TimingPacket.PacketFromData( header, packetData );
 
 			if ( timingPacket == null )
 			{
@@ -129,7 +130,7 @@ namespace SymeZa.AirTunes.Server.Rtp
 				RtpTimeField timeField = new RtpTimeField( RtpTiming.Now );
 
 				// Timefields have reference to localtime
-				RtpTimingPacket timingPacket = new RtpTimingPacket( header, timeField );
+				TimingPacket timingPacket = new TimingPacket( header, timeField );
 
 				// Write it but don't wait
 				byte[] data = timingPacket.PacketData;

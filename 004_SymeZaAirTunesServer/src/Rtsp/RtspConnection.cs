@@ -14,7 +14,7 @@ using SymeZa.AirTunes.Server.PList;
 
 namespace SymeZa.AirTunes.Server.Rtsp
 {
-	internal delegate void ReceivedPacket(RtspConnection sender);
+	internal delegate void ReceivedPacket(object sender);
 
 	internal class RtspConnection : IDisposable
 	{
@@ -169,6 +169,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			}
 
 			Logger.Write("Replying: {0}", response.ReasonPhrase);
+			response.CSeq = request.GetHeaderValue("CSeq");
 
 			byte[] replyData = response.Data;
 			mNetStream.Write(replyData, 0, replyData.Length);
