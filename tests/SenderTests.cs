@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Mono.Zeroconf;
+using SymeZa.AirTunes.Client.Speakers;
+using SymeZa.AirTunes.Server;
+using SymeZa.AirTunes.Stubs;
+using Xunit;
+
+namespace SymeZa.Tests
+{
+	class TestMetadata : ISpeakerMetadataProvider
+	{
+		public string Title { get { return "Song"; } }
+		public string Artist { get { return "Singer"; } }
+		public string Album { get { return "Record"; } }
+		public Image Image { get; set; }
+		public event EventHandler MetadataDidUpdate;
+
+		public void Update()
+		{
+			MetadataDidUpdate?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	public class SenderTests
+	{
+		const uint kBrowse = 128;
+		const uint kAudioThrough = (uint)AudioBoard.UpdateType.MuteAirtunesVolume01;
+
+		[Fact]
+		public void CabinetListsAnnouncedSpeakersAndDropsThemWhenWithdrawn()
+		{
+			SpeakerCabinet cabinet = new SpeakerCabinet(new WavFileAudioPlayerFactory(Path.GetTempFileName()), new TestMetadata(), kBrowse);
+			List<Speaker> added = new List<Speaker>(), removed = new List<Speaker>();
+			cabinet.DidAddSpeaker += (s, e) => added.Add(e.Speaker);
+			cabinet.DidRemoveSpeaker += (s, e) => removed.Add(e.Speaker);
+			cabinet.Start();
+
+			TxtRecord txt = new TxtRecord();
+			txt.Add("tp", "UDP");
+			RegisterService service = new RegisterService { Name = "AA11BB22@Kitchen", RegType = "_raop._tcp", Port = 5000, TxtRecord = txt };
+			service.Register();
+			try
+			{
+				Assert.True(TestReceiver.WaitFor(() => added.Count == 2, 5));
+				Assert.Equal("Computer", cabinet.AllSpeakers[0].Name);
+				Speaker remote = cabinet.AllSpeakers[1];
+				Assert.Equal("Kitchen", remote.Name);
+				Assert.Equal("AA11BB22", remote.MacAddress);
+				Assert.Equal(SpeakerType.Remote, remote.SpeakerType);
+			}
+			finally
+			{
+				service.Dispose();
+			}
+			Assert.True(TestReceiver.WaitFor(() => removed.Count == 1, 5));
+			Assert.Equal("Kitchen", removed[0].Name);
+			Assert.Single(cabinet.AllSpeakers);
+			cabinet.Stop();
+		}
+
+		[Fact]
+		public void LocalSpeakerPlaysTheProcessorsAudio()
+		{
+			string wav = Path.GetTempFileName();
+			SpeakerCabinet cabinet = new SpeakerCabinet(new WavFileAudioPlayerFactory(wav), new TestMetadata(), 0);
+			cabinet.Start();
+			Speaker local = cabinet.AllSpeakers[0];
+			local.Connect();
+			Assert.Equal(SpeakerState.Connected, local.State);
+
+			short[] signal = AlacTests.TestSignal(44100 * 2);
+			AudioBoard board = new AudioBoard(pcm => { short[] s = new short[pcm.Length / 2]; Buffer.BlockCopy(pcm, 0, s, 0, pcm.Length); return s; });
+			SpeakerAudioProcessor processor = new SpeakerAudioProcessor(cabinet, kAudioThrough, board);
+			board.Processor = processor;
+			try
+			{
+				byte[] pcm = new byte[signal.Length * 2];
+				Buffer.BlockCopy(signal, 0, pcm, 0, pcm.Length);
+				board.ProcessCapturedAudio(pcm);
+				Assert.True(TestReceiver.WaitFor(() => TestReceiver.ReadWav(wav).Length >= signal.Length, 10));
+				Assert.Equal(signal, TestReceiver.ReadWav(wav).Take(signal.Length).ToArray());
+			}
+			finally
+			{
+				processor.Stop();
+				local.DisconnectNow();
+				cabinet.Stop();
+			}
+		}
+	}
+}
