@@ -73,6 +73,8 @@ namespace SymeZa.Tests
 			Assert.Equal(SpeakerState.Connected, local.State);
 
 			short[] signal = AlacTests.TestSignal(44100 * 2);
+			// Each test's processor starts its timestamps anew.
+			cabinet.Reset();
 			AudioBoard board = new AudioBoard(pcm => { short[] s = new short[pcm.Length / 2]; Buffer.BlockCopy(pcm, 0, s, 0, pcm.Length); return s; });
 			SpeakerAudioProcessor processor = new SpeakerAudioProcessor(cabinet, kAudioThrough, board);
 			board.Processor = processor;

@@ -50,6 +50,8 @@ namespace SymeZa.Tests
 			TestMetadata track = new TestMetadata { Image = new Bitmap(4, 4) };
 			SpeakerCabinet cabinet = new SpeakerCabinet(new WavFileAudioPlayerFactory(Path.GetTempFileName()), track, 128);
 			cabinet.Start();
+			// Each test's processor starts its timestamps anew.
+			cabinet.Reset();
 			AudioBoard board = new AudioBoard(pcm => { short[] s = new short[pcm.Length / 2]; Buffer.BlockCopy(pcm, 0, s, 0, pcm.Length); return s; });
 			SpeakerAudioProcessor processor = new SpeakerAudioProcessor(cabinet, (uint)AudioBoard.UpdateType.MuteAirtunesVolume01, board);
 			board.Processor = processor;
@@ -60,9 +62,14 @@ namespace SymeZa.Tests
 				Assert.True(TestReceiver.WaitFor(() => speaker.State == SpeakerState.Connected, 10));
 
 				short[] signal = AlacTests.TestSignal(44100 * 2);
-				byte[] pcm = new byte[signal.Length * 2];
-				Buffer.BlockCopy(signal, 0, pcm, 0, pcm.Length);
-				board.ProcessCapturedAudio(pcm);
+				// In real time, as capture delivers it: a tenth of a second at a time.
+				for (int offset = 0; offset < signal.Length; offset += 8820)
+				{
+					byte[] pcm = new byte[Math.Min(8820, signal.Length - offset) * 2];
+					Buffer.BlockCopy(signal, offset * 2, pcm, 0, pcm.Length);
+					board.ProcessCapturedAudio(pcm);
+					System.Threading.Thread.Sleep(100);
+				}
 				Assert.True(TestReceiver.WaitFor(() => TestReceiver.ReadWav(wav).Length >= signal.Length, 15));
 				Assert.Equal(signal, TestReceiver.ReadWav(wav).Take(signal.Length).ToArray());
 
