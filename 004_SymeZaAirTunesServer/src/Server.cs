@@ -125,7 +125,7 @@ namespace SymeZa.AirTunes.Server
 					// The listener was stopped.
 					return;
 				}
-				catch (ObjectDisposedException)
+				catch (InvalidOperationException)
 				{
 					return;
 				}

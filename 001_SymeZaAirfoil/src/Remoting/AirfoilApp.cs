@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using SymeZa.Airfoil.View;
-using EffectsLibrary;
-using SymeZa.Airfoil.Effects;
+using SymeZa.Airfoil.Modal.Effects;
 using SymeZa.AirTunes.Client;
 using SymeZa.AirTunes.Client.Speakers;
 

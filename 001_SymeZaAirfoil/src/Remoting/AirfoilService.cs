@@ -12,8 +12,6 @@ namespace SymeZa.Airfoil.Remoting
 
 	using Microsoft.Win32;
 
-	using RAE.Drawing;
-	using RAE.Base.Env;
 	using SymeZa.Airfoil.Remoting;
 	using SymeZa.Airfoil.View;
 

@@ -1,6 +1,5 @@
 using System;
-using EffectsLibrary;
-using SymeZa.Airfoil.Effects;
+using SymeZa.Airfoil.Modal.Effects;
 using SymeZa.Airfoil.Properties;
 
 namespace SymeZa.Airfoil.Modal.Effects
