@@ -7,7 +7,7 @@ packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //'
 log=$(mktemp)
 set +e
 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-	tests/bin/Debug/net48/SymeZa.Tests.dll -parallel none 2>&1 | tee "$log"
+	tests/bin/Debug/net48/SymeZa.Tests.dll -parallel none -noshadow 2>&1 | tee "$log"
 status=${PIPESTATUS[0]}
 set -e
 # The runner's summary as one plain line: "N passed, N failed".
