@@ -64,7 +64,8 @@ namespace SymeZa.AirTunes.Server
 
 			BeginInvoke((MethodInvoker)delegate
 			{
-				ListViewItem row = new ListViewItem(new string[] { connection.HumanReadablePeerName, "", "", "", "", "" });
+				ListViewItem row = new ListViewItem(new string[] { connection.HumanReadablePeerName, connection.Health.ToString(),
+					connection.PlaybackVolume.ToString("0.00", CultureInfo.InvariantCulture), "", "", "" });
 				mRows[connection] = row;
 				mSenders.Items.Add(row);
 			});
