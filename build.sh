@@ -3,6 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/SymeZa.Tests.csproj -nologo -v q
+dotnet build examples/ComClient/ComClient.csproj -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 log=$(mktemp)
 set +e
