@@ -74,8 +74,8 @@ namespace SymeZa.AirTunes.Client.Rtp
 
 				byte[] head = new byte[kAudioHeaderSize];
 				Array.Copy(header.PacketData, head, RtpHeader.kRTPHeaderSize);
-				SyncPacket.PutUInt32(head, 4, (uint)timestamp);
-				SyncPacket.PutUInt32(head, 8, kSSRC);
+				Endian.PutBEUInt32(head, 4, (uint)timestamp);
+				Endian.PutBEUInt32(head, 8, kSSRC);
 
 				packets.Add(new RtpPacket(Join(head, frame), Join(head, Crypt.Encrypt(frame, SessionKey.AesKey, SessionKey.AesIV))));
 				timestamp += (ulong)(samples.Length / 2);

@@ -30,10 +30,10 @@ namespace SymeZa.AirTunes.Client.Rtp
 			{
 				byte[] data = new byte[kRTPSyncPacketSize];
 				Array.Copy(mRTPHeader.PacketData, 0, data, 0, 4);
-				PutUInt32(data, 4, NowTimestamp);
-				PutUInt32(data, 8, CurrentTime.Integer);
-				PutUInt32(data, 12, CurrentTime.Fraction);
-				PutUInt32(data, 16, NextTimestamp);
+				Endian.PutBEUInt32(data, 4, NowTimestamp);
+				Endian.PutBEUInt32(data, 8, CurrentTime.Integer);
+				Endian.PutBEUInt32(data, 12, CurrentTime.Fraction);
+				Endian.PutBEUInt32(data, 16, NextTimestamp);
 				return data;
 			}
 		}
@@ -49,28 +49,13 @@ namespace SymeZa.AirTunes.Client.Rtp
 			}
 
 			SyncPacket packet = new SyncPacket(header);
-			packet.NowTimestamp = GetUInt32(data, 4);
+			packet.NowTimestamp = Endian.GetBEUInt32(data, 4);
 			RtpTimeField time = new RtpTimeField();
-			time.Integer = GetUInt32(data, 8);
-			time.Fraction = GetUInt32(data, 12);
+			time.Integer = Endian.GetBEUInt32(data, 8);
+			time.Fraction = Endian.GetBEUInt32(data, 12);
 			packet.CurrentTime = time;
-			packet.NextTimestamp = GetUInt32(data, 16);
+			packet.NextTimestamp = Endian.GetBEUInt32(data, 16);
 			return packet;
-		}
-
-		internal static void PutUInt32(byte[] data, int offset, uint value)
-		{
-			byte[] bytes = BitConverter.GetBytes(value);
-			Endian.BEArray(bytes);
-			Array.Copy(bytes, 0, data, offset, 4);
-		}
-
-		internal static uint GetUInt32(byte[] data, int offset)
-		{
-			byte[] bytes = new byte[4];
-			Array.Copy(data, offset, bytes, 0, 4);
-			Endian.BEArray(bytes);
-			return BitConverter.ToUInt32(bytes, 0);
 		}
 	}
 

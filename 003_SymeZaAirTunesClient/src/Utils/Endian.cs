@@ -29,5 +29,26 @@ namespace SymeZa.AirTunes.Client.Utils
 		{
 			LEArray(data, 0, data.Length);
 		}
+
+		/// <summary>
+		/// Writes value at offset in network order.
+		/// </summary>
+		public static void PutBEUInt32(byte[] data, int offset, uint value)
+		{
+			byte[] bytes = BitConverter.GetBytes(value);
+			BEArray(bytes);
+			Array.Copy(bytes, 0, data, offset, 4);
+		}
+
+		/// <summary>
+		/// Reads a network-order value at offset.
+		/// </summary>
+		public static uint GetBEUInt32(byte[] data, int offset)
+		{
+			byte[] bytes = new byte[4];
+			Array.Copy(data, offset, bytes, 0, 4);
+			BEArray(bytes);
+			return BitConverter.ToUInt32(bytes, 0);
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using SymeZa.AirTunes.Client.Utils;
 
 namespace SymeZa.AirTunes.Server.Rtp.Audio
 {
@@ -49,7 +50,7 @@ namespace SymeZa.AirTunes.Server.Rtp.Audio
 				return null;
 			}
 
-			uint timestamp = (uint)( ( data[4] << 24 ) | ( data[5] << 16 ) | ( data[6] << 8 ) | data[7] );
+			uint timestamp = Endian.GetBEUInt32( data, 4 );
 			byte[] payload = new byte[data.Length - kAudioHeaderSize];
 			Array.Copy( data, kAudioHeaderSize, payload, 0, payload.Length );
 
