@@ -108,6 +108,25 @@ namespace SymeZa.Tests
 			}
 		}
 
+		[Fact]
+		public void SessionThatEndsUnnamedLeavesTheServer()
+		{
+			Server server = TestReceiver.Start(Path.GetTempFileName(), "");
+			try
+			{
+				using (RtspTestClient client = new RtspTestClient(server.Port))
+				{
+					Assert.Equal(200, client.Send("OPTIONS"));
+					Assert.Single(server.Connections);
+				}
+				Assert.True(TestReceiver.WaitFor(() => server.Connections.Length == 0, 5));
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
+
 		static Dictionary<string, string> Authorization(Dictionary<string, string> challenge, string uri, string response)
 		{
 			return new Dictionary<string, string> { { "Authorization", string.Format(

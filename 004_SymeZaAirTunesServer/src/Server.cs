@@ -130,9 +130,13 @@ namespace SymeZa.AirTunes.Server
 					return;
 				}
 
-				Logger.Write("Sender connected from {0}", client.Client.RemoteEndPoint);
+				// The peer's name is kept here: once the socket is closed, an unnamed session can no
+				// longer give its address.
+				string peerName = client.Client.RemoteEndPoint.ToString();
+				Logger.Write("Sender connected from {0}", peerName);
 				Connection connection = new Connection(mAudioPlayerFactory, client);
-				connection.DidStop += Connection_DidStop;
+				connection.StatusTextChanged += (sender, e) => peerName = connection.HumanReadablePeerName;
+				connection.DidStop += (sender, e) => Connection_DidStop(connection, peerName);
 				lock (mConnections)
 				{
 					mConnections.Add(connection);
@@ -145,10 +149,9 @@ namespace SymeZa.AirTunes.Server
 			}
 		}
 
-		private void Connection_DidStop(object sender, EventArgs e)
+		private void Connection_DidStop(Connection connection, string peerName)
 		{
-			Connection connection = (Connection)sender;
-			Logger.Write("Session with {0} stopped", connection.HumanReadablePeerName);
+			Logger.Write("Session with {0} stopped", peerName);
 			lock (mConnections)
 			{
 				mConnections.Remove(connection);

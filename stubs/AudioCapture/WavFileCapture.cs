@@ -1,8 +1,10 @@
 // Stand-in for capturing the computer's audio output: there is no capture device on this
 // machine. It reads a 16-bit stereo 44.1 kHz WAV file (the "CaptureFile" app setting) and
-// delivers it in real time, a tenth of a second at a time, over and over.
+// delivers it in real time, a tenth of a second at a time, over and over. It also gives the track
+// that the captured application would be playing, from the "NowPlaying..." app settings.
 using System;
 using System.Configuration;
+using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -26,6 +28,50 @@ namespace SymeZa.Airfoil.Stubs
 		public static string CaptureFile
 		{
 			get { return ConfigurationManager.AppSettings["CaptureFile"] ?? "capture.wav"; }
+		}
+
+		/// <summary>
+		/// The "NowPlayingTitle" setting, or the capture file's name when it is empty.
+		/// </summary>
+		public static string Title
+		{
+			get
+			{
+				string title = ConfigurationManager.AppSettings["NowPlayingTitle"];
+				return String.IsNullOrEmpty(title) ? Path.GetFileNameWithoutExtension(CaptureFile) : title;
+			}
+		}
+
+		public static string Artist
+		{
+			get { return ConfigurationManager.AppSettings["NowPlayingArtist"] ?? ""; }
+		}
+
+		public static string Album
+		{
+			get { return ConfigurationManager.AppSettings["NowPlayingAlbum"] ?? ""; }
+		}
+
+		/// <summary>
+		/// The PNG or JPEG named by the "NowPlayingArtFile" setting; null when none is named or the
+		/// file is missing.
+		/// </summary>
+		public static Image Art
+		{
+			get
+			{
+				string path = ConfigurationManager.AppSettings["NowPlayingArtFile"];
+				if (String.IsNullOrEmpty(path))
+				{
+					return null;
+				}
+				if (!File.Exists(path))
+				{
+					Logger.Write("No album art file {0}: no art is sent", path);
+					return null;
+				}
+				return Image.FromFile(path);
+			}
 		}
 
 		public void Start()

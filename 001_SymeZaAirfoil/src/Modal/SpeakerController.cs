@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.IO;
 using SymeZa.Airfoil.Modal.Effects;
 using SymeZa.Airfoil.Stubs;
 using SymeZa.AirTunes.Client.Speakers;
@@ -51,7 +50,7 @@ namespace SymeZa.Airfoil.Modal
 			mProcessor = new SpeakerAudioProcessor(mSpeakerCabinet, (uint)AudioBoard.UpdateType.MuteAirtunesVolume01, board);
 			board.Processor = mProcessor;
 
-			mNowPlaying.Update(Path.GetFileNameWithoutExtension(WavFileCapture.CaptureFile), "", "", null);
+			mNowPlaying.Update(WavFileCapture.Title, WavFileCapture.Artist, WavFileCapture.Album, WavFileCapture.Art);
 			mCapture = new WavFileCapture(board.ProcessCapturedAudio);
 			mCapture.Start();
 		}
