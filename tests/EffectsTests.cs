@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
 using SymeZa.Airfoil.Modal.Effects;
 using SymeZa.Airfoil.Properties;
+using SymeZa.Airfoil.View;
 using Xunit;
 
 namespace SymeZa.Tests
@@ -24,27 +26,42 @@ namespace SymeZa.Tests
 			return patch;
 		}
 
+		/// <summary>
+		/// The effects as the main window's controls set them.
+		/// </summary>
 		[Fact]
-		public void GainAndEqChangeTheSamplesAndBypassLeavesThemExact()
+		public void WindowControlsChangeTheSamplesAndBypassLeavesThemExact()
 		{
 			short[] signal = AlacTests.TestSignal(4410);
-			AudioEffectsPatch patch = FreshPatch();
-			Assert.Equal(signal, patch.ProcessAudio(Pcm(signal)));
+			FreshPatch();
+			using (AFMainWindow window = new AFMainWindow())
+			{
+				AudioEffectsPatch patch = window.SpeakerController.EffectsPatch;
+				Control Find(string name) => window.Controls.Find(name, true)[0];
+				Assert.Equal(signal, patch.ProcessAudio(Pcm(signal)));
 
-			patch.GainEffect[0] = 0.5f;
-			short[] louder = patch.ProcessAudio(Pcm(signal));
-			Assert.Equal((short)(signal[100] / 32767f * 1.5f * 32767f), louder[100]);
+				((TrackBar)Find("Gain")).Value = 50;
+				short[] louder = patch.ProcessAudio(Pcm(signal));
+				Assert.Equal((short)(signal[100] / 32767f * 1.5f * 32767f), louder[100]);
 
-			patch.Bypass = true;
-			Assert.False(patch.IsEnabled);
-			Assert.Equal(signal, patch.ProcessAudio(Pcm(signal)));
+				// Left only: the right channel is silent.
+				((TrackBar)Find("Balance")).Value = -100;
+				short[] left = patch.ProcessAudio(Pcm(signal));
+				Assert.Equal(louder[100], left[100]);
+				Assert.True(signal[101] != 0 && left[101] == 0);
 
-			patch.Bypass = false;
-			patch.GainEffect.ZeroAll();
-			patch.EQ10Effect[0] = 1.0f;
-			short[] equalized = patch.ProcessAudio(Pcm(signal));
-			Assert.NotEqual(signal, equalized);
-			Assert.True(equalized.Max() > signal.Max());
+				((CheckBox)Find("Bypass")).Checked = true;
+				Assert.False(patch.IsEnabled);
+				Assert.Equal(signal, patch.ProcessAudio(Pcm(signal)));
+
+				((CheckBox)Find("Bypass")).Checked = false;
+				((TrackBar)Find("Gain")).Value = 0;
+				((TrackBar)Find("Balance")).Value = 0;
+				((ComboBox)Find("Preset")).SelectedItem = "Bass Boost";
+				short[] equalized = patch.ProcessAudio(Pcm(signal));
+				Assert.NotEqual(signal, equalized);
+				Assert.True(equalized.Max() > signal.Max());
+			}
 		}
 
 		[Fact]

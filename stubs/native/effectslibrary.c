@@ -115,6 +115,11 @@ static int dispatcher(struct effect4fx *fx, int command, int index, int value, u
 			set_parameter(fx, b, presets[index].params[b]);
 		return 1;
 	case CMD_GET_PRESET:
+		/* The preset that the bands now hold, as after a reset or a restore of saved values;
+		 * else the one set last. */
+		for (int p = 0; p < NUM_PRESETS; p++)
+			if (memcmp(params, presets[p].params, sizeof params) == 0)
+				return p;
 		return current_preset;
 	case CMD_GET_PRESET_NAME:
 		if (index < 0 || index >= NUM_PRESETS || ptr == NULL)
