@@ -3,7 +3,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Mono.Zeroconf;
+using SymeZa.AirTunes.Client.Rtp;
 using SymeZa.AirTunes.Client.Speakers;
 using SymeZa.AirTunes.Server;
 using SymeZa.AirTunes.Stubs;
@@ -92,6 +97,42 @@ namespace SymeZa.Tests
 				local.DisconnectNow();
 				cabinet.Stop();
 			}
+		}
+
+		/// <summary>
+		/// A speaker that takes L16 is announced L16 and sent the packets' samples big-endian.
+		/// </summary>
+		[Fact]
+		public void L16SpeakerIsAnnouncedAndSentL16()
+		{
+			ulong timestamp = 0;
+			RtpPacket packet = new AudioRtpPacketizer().PacketizeAudio(new short[] { 1, -2, 0x1234, -32768 }, ref timestamp, out ushort seqNum)[0];
+			Assert.Equal(new byte[] { 0, 1, 0xFF, 0xFE, 0x12, 0x34, 0x80, 0 }, packet.UnencryptedAudioData.Skip(12));
+			Assert.Equal(packet.EncryptedAudioData.Take(12), packet.UnencryptedAudioData.Take(12));
+
+			TcpListener speaker = new TcpListener(IPAddress.Loopback, 0);
+			speaker.Start();
+			Task<string> announce = Task.Run(() =>
+			{
+				using (TcpClient client = speaker.AcceptTcpClient())
+				{
+					byte[] request = new byte[4096];
+					int length = 0;
+					while (!Encoding.UTF8.GetString(request, 0, length).Contains("44100/2"))
+						length += client.GetStream().Read(request, length, request.Length - length);
+					byte[] reply = Encoding.UTF8.GetBytes("RTSP/1.0 200 OK\r\nCSeq: 1\r\n\r\n");
+					client.GetStream().Write(reply, 0, reply.Length);
+					return Encoding.UTF8.GetString(request, 0, length);
+				}
+			});
+			var connection = new AirTunes.Client.Rtsp.Connection(new RemoteSpeakerPersonality { AudioFormat = RemoteSpeakerPersonality.AudioFormatPersonalityValue.L16AudioFormat });
+			connection.RemoteAddress = (IPEndPoint)speaker.LocalEndpoint;
+			connection.Connect(null);
+			connection.RTSPAnnounce();
+			Assert.Contains("a=rtpmap:96 L16/44100/2\r\n", announce.Result);
+			Assert.DoesNotContain("fmtp", announce.Result);
+			connection.Close();
+			speaker.Stop();
 		}
 	}
 }

@@ -4,6 +4,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 using SymeZa.Airfoil.Remoting;
 
 class Program
@@ -76,5 +77,10 @@ class Program
 
 		// Speakers that come and go meanwhile are printed by the event handler.
 		Thread.Sleep(15000);
+
+		// The sender ends as when its window is closed: its capture, audio and command threads stop.
+		Form window = Application.OpenForms[0];
+		window.Invoke((MethodInvoker)window.Close);
+		sender.Join();
 	}
 }

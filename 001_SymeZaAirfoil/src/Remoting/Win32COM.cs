@@ -18,7 +18,6 @@ namespace SymeZa.Airfoil.Remoting
 		[Flags]
 		public enum CLSCTX : uint
 		{
-			CLSCTX_INPROC_SERVER = 0x1,
 			CLSCTX_LOCAL_SERVER = 0x4
 		}
 
@@ -26,8 +25,6 @@ namespace SymeZa.Airfoil.Remoting
 		public enum REGCLS : uint
 		{
 			SINGLEUSE = 0,
-			MULTIPLEUSE = 1,
-			MULTI_SEPARATE = 2,
 			SUSPENDED = 4
 		}
 

@@ -6,8 +6,6 @@ namespace SymeZa.Airfoil.View
 {
 	enum AlertContextIcons
 	{
-		Information,
-		Warning,
 		Error
 	}
 
@@ -18,14 +16,9 @@ namespace SymeZa.Airfoil.View
 	{
 		public static DialogResult Show(IWin32Window owner, string title, string message, AlertContextIcons icon)
 		{
-			MessageBoxIcon boxIcon = icon == AlertContextIcons.Error ? MessageBoxIcon.Error :
-				icon == AlertContextIcons.Warning ? MessageBoxIcon.Warning : MessageBoxIcon.Information;
+			// Error is the only context icon.
+			MessageBoxIcon boxIcon = MessageBoxIcon.Error;
 
-			Control control = owner as Control;
-			if (control != null && control.InvokeRequired)
-			{
-				return (DialogResult)control.Invoke((Func<DialogResult>)(() => MessageBox.Show(owner, message, title, MessageBoxButtons.OK, boxIcon)));
-			}
 			if (owner == null && Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
 			{
 				// A thread of its own with a message loop, for callers such as the finalizer or a

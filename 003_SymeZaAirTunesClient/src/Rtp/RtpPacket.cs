@@ -16,7 +16,8 @@ namespace SymeZa.AirTunes.Client.Rtp
 
 	/// <summary>
 	/// One audio packet: a 12-byte RTP header (the 4 common bytes, the timestamp and the SSRC, all
-	/// big-endian) and an ALAC frame, kept both clear and encrypted.
+	/// big-endian), then either the samples as L16 (16-bit big-endian), for speakers that take L16,
+	/// or the encrypted ALAC frame.
 	/// </summary>
 	class RtpPacket
 	{
@@ -32,7 +33,8 @@ namespace SymeZa.AirTunes.Client.Rtp
 	}
 
 	/// <summary>
-	/// Cuts the sender's audio into packets of 352 stereo frames, ALAC-encodes and encrypts each.
+	/// Cuts the sender's audio into packets of 352 stereo frames, ALAC-encodes and encrypts each,
+	/// and keeps each as L16 too.
 	/// Sequence numbers run on from packet to packet across calls.
 	/// </summary>
 	class AudioRtpPacketizer
@@ -77,10 +79,21 @@ namespace SymeZa.AirTunes.Client.Rtp
 				Endian.PutBEUInt32(head, 4, (uint)timestamp);
 				Endian.PutBEUInt32(head, 8, kSSRC);
 
-				packets.Add(new RtpPacket(Join(head, frame), Join(head, Crypt.Encrypt(frame, SessionKey.AesKey, SessionKey.AesIV))));
+				packets.Add(new RtpPacket(Join(head, L16(samples)), Join(head, Crypt.Encrypt(frame, SessionKey.AesKey, SessionKey.AesIV))));
 				timestamp += (ulong)(samples.Length / 2);
 			}
 			return packets;
+		}
+
+		private static byte[] L16(short[] samples)
+		{
+			byte[] data = new byte[samples.Length * 2];
+			for (int i = 0; i < samples.Length; i++)
+			{
+				data[i * 2] = (byte)(samples[i] >> 8);
+				data[i * 2 + 1] = (byte)samples[i];
+			}
+			return data;
 		}
 
 		private static byte[] Join(byte[] head, byte[] payload)

@@ -91,10 +91,12 @@ namespace SymeZa.AirTunes.Client.Rtsp
 
 		public void RTSPAnnounce()
 		{
+			string format = mPersonality.AudioFormat == RemoteSpeakerPersonality.AudioFormatPersonalityValue.L16AudioFormat ?
+				"a=rtpmap:96 L16/44100/2\r\n" :
+				"a=rtpmap:96 AppleLossless\r\na=fmtp:96 {3} 0 16 40 10 14 2 255 0 0 44100\r\n";
 			string sdp = String.Format(CultureInfo.InvariantCulture,
 				"v=0\r\no=SymeZa {0} 0 IN IP4 {1}\r\ns=SymeZa\r\nc=IN IP4 {2}\r\nt=0 0\r\n" +
-				"m=audio 0 RTP/AVP 96\r\na=rtpmap:96 AppleLossless\r\n" +
-				"a=fmtp:96 {3} 0 16 40 10 14 2 255 0 0 44100\r\n",
+				"m=audio 0 RTP/AVP 96\r\n" + format,
 				mSessionId, mClient.LocalEndPoint.Address, RemoteAddress.Address, AudioRtpPacketizer.FramesPerPacket);
 
 			Dictionary<string, string> headers = new Dictionary<string, string>();

@@ -35,8 +35,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 				requestLine = ReadLine();
 			} while (requestLine.Length == 0);
 
-			string[] parts = requestLine.Split(' ');
-			RtspRequest request = new RtspRequest(parts[0], parts.Length > 1 ? parts[1] : null);
+			RtspRequest request = new RtspRequest(requestLine.Split(' ')[0]);
 
 			for (string line = ReadLine(); line.Length > 0; line = ReadLine())
 			{

@@ -10,24 +10,17 @@ namespace SymeZa.AirTunes.Server.Rtsp
 	internal class RtspRequest
 	{
 		private string mMethod;
-		private string mUri;
 		private Dictionary<string, string> mHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		private byte[] mBody = new byte[0];
 
-		public RtspRequest(string method, string uri)
+		public RtspRequest(string method)
 		{
 			mMethod = method;
-			mUri = uri;
 		}
 
 		public string Method
 		{
 			get { return mMethod; }
-		}
-
-		public string Uri
-		{
-			get { return mUri; }
 		}
 
 		public byte[] Body
