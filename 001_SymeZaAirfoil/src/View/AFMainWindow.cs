@@ -86,7 +86,7 @@ namespace SymeZa.Airfoil.View
 			AudioEffectsPatch patch = mSpeakerController.EffectsPatch;
 			mUpdating = true;
 			mBypass.Checked = patch.Bypass;
-			mGain.Value = Math.Max(mGain.Minimum, Math.Min(mGain.Maximum, (int)Math.Round(patch.GainEffect[0] * 100)));
+			mGain.Value = (int)Math.Round(patch.GainEffect[0] * 100);
 			mBalance.Value = (int)Math.Round(patch.BalanceEffect[0] * 100);
 			mPreset.SelectedItem = patch.EQ10Effect.NameOfLoadedPreset;
 			mUpdating = false;
