@@ -145,7 +145,9 @@ namespace SymeZa.AirTunes.Server
 				{
 					ConnectionAdded(this, new ConnectionEventArgs(connection));
 				}
-				connection.Run();
+				// Run goes on the UI thread, where RealStop runs, so a sender that closes at once
+				// can't stop the session while its channels are still starting.
+				mInvokable.Invoke((MethodInvoker)connection.Run);
 			}
 		}
 
