@@ -62,5 +62,26 @@ namespace SymeZa.Tests
 			Encoder encoder = new Encoder(16, 2, 44100, 0, kFrames);
 			Assert.Equal(signal, RoundTrip(encoder, signal, kFrames));
 		}
+
+		/// <summary>
+		/// Identical channels coded as mid and side, and a frame that the compressor cannot fit,
+		/// which falls back to an uncompressed frame.
+		/// </summary>
+		[Fact]
+		public void SideCodedAndIncompressibleFramesDecodeToTheInput()
+		{
+			short[] signal = TestSignal(kFrames);
+			for (int i = 0; i < kFrames; i++)
+				signal[i * 2 + 1] = signal[i * 2];
+			Encoder encoder = new Encoder(16, 2, 44100, Encoder.DefaultOptions | Encoder.EncoderOptions.ALAC_FRAME_SMARTDEINTERLACE, kFrames);
+			Assert.Equal(signal, RoundTrip(encoder, signal, kFrames));
+
+			// A loud square wave at half the sample rate, every fourth frame noise.
+			Random random = new Random(7);
+			short[] noise = new short[kFrames * 2];
+			for (int i = 0; i < noise.Length; i++)
+				noise[i] = (short)(i / 2 % 4 == 0 ? random.Next(-10000, 10000) : i / 2 % 2 == 0 ? 10000 : -10000);
+			Assert.Equal(noise, RoundTrip(new Encoder(16, 2, 44100, Encoder.DefaultOptions, kFrames), noise, kFrames));
+		}
 	}
 }

@@ -33,7 +33,6 @@ namespace SymeZa.Tests
 	public class SenderTests
 	{
 		const uint kBrowse = 128;
-		const uint kAudioThrough = (uint)AudioBoard.UpdateType.MuteAirtunesVolume01;
 
 		[Fact]
 		public void CabinetListsAnnouncedSpeakersAndDropsThemWhenWithdrawn()
@@ -81,7 +80,7 @@ namespace SymeZa.Tests
 			// Each test's processor starts its timestamps anew.
 			cabinet.Reset();
 			AudioBoard board = new AudioBoard(pcm => { short[] s = new short[pcm.Length / 2]; Buffer.BlockCopy(pcm, 0, s, 0, pcm.Length); return s; });
-			SpeakerAudioProcessor processor = new SpeakerAudioProcessor(cabinet, kAudioThrough, board);
+			SpeakerAudioProcessor processor = new SpeakerAudioProcessor(cabinet, 0, board);
 			board.Processor = processor;
 			try
 			{

@@ -53,7 +53,7 @@ namespace SymeZa.Tests
 			// Each test's processor starts its timestamps anew.
 			cabinet.Reset();
 			AudioBoard board = new AudioBoard(pcm => { short[] s = new short[pcm.Length / 2]; Buffer.BlockCopy(pcm, 0, s, 0, pcm.Length); return s; });
-			SpeakerAudioProcessor processor = new SpeakerAudioProcessor(cabinet, (uint)AudioBoard.UpdateType.MuteAirtunesVolume01, board);
+			SpeakerAudioProcessor processor = new SpeakerAudioProcessor(cabinet, 0, board);
 			board.Processor = processor;
 			try
 			{
@@ -97,6 +97,8 @@ namespace SymeZa.Tests
 		public void PasswordIsAskedForAndCheckedOnConnect()
 		{
 			Server server = TestReceiver.Start(Path.GetTempFileName(), "secret");
+			Connection session = null;
+			server.ConnectionAdded += (s, e) => session = e.Connection;
 			SpeakerCabinet cabinet = new SpeakerCabinet(new WavFileAudioPlayerFactory(Path.GetTempFileName()), new TestMetadata(), 128);
 			cabinet.Start();
 			try
@@ -111,10 +113,13 @@ namespace SymeZa.Tests
 				speaker.Connect();
 				Assert.True(TestReceiver.WaitFor(() => answers.Count == 0 && speaker.State == SpeakerState.Disconnected, 10));
 
+				// A muted speaker connects at volume 0.
 				answers = new Queue<string>(new[] { "wrong", "secret" });
+				speaker.Muted = true;
 				speaker.Connect();
 				Assert.True(TestReceiver.WaitFor(() => speaker.State == SpeakerState.Connected, 10));
 				Assert.Empty(answers);
+				Assert.True(TestReceiver.WaitFor(() => session.PlaybackVolume == 0, 5));
 				speaker.DisconnectNow();
 			}
 			finally

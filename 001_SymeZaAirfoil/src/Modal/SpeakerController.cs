@@ -47,7 +47,7 @@ namespace SymeZa.Airfoil.Modal
 			mSpeakerCabinet.Start();
 
 			AudioBoard board = new AudioBoard(mEffectsPatch.ProcessAudio);
-			mProcessor = new SpeakerAudioProcessor(mSpeakerCabinet, (uint)AudioBoard.UpdateType.MuteAirtunesVolume01, board);
+			mProcessor = new SpeakerAudioProcessor(mSpeakerCabinet, 0, board);
 			board.Processor = mProcessor;
 
 			mNowPlaying.Update(WavFileCapture.Title, WavFileCapture.Artist, WavFileCapture.Album, WavFileCapture.Art);

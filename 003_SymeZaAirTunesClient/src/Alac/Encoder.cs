@@ -308,8 +308,9 @@ namespace SymeZa.AirTunes.Client.Alac
 
 			int sample_count = (buffer.Length / this.numchannels);
 
-			// we create a new buffer per request, one frame at a time
-			this.output_buffer = new byte[MaxOutputBytesPerFrame];
+			// we create a new buffer per request, one frame at a time; it has room for a compressed
+			// frame past the worst case, so the size check can fall back to uncompressed output
+			this.output_buffer = new byte[MaxOutputBytesPerFrame * 4];
 
 			// zero out accumulator
 			output_buffer_bitaccumulator = 0;
@@ -1182,9 +1183,12 @@ namespace SymeZa.AirTunes.Client.Alac
 						_Swap16(ref trace2);
 					}
 
-					buffer_out_a[i] = trace1;
-					buffer_out_b[i] = trace2;
+					// Mid and side, the way the decoder takes them apart again.
+					buffer_out_b[i] = trace1 - trace2;
+					buffer_out_a[i] = trace2 + ((buffer_out_b[i] * interlacing_leftweight) >> interlacing_shift);
 				}
+
+				return;
 			}
 
 			for(int i = 0; i < numsamples; i++)

@@ -284,9 +284,12 @@ namespace SymeZa.AirTunes.Client.IPNetworking
 		/// <param name="disposing">if we are already disposing or not</param>
 		protected virtual void Dispose(bool disposing) {
 			Logger.Write(2, "Disposing socket {0}", socket);
-			// Repeated calls still log, but only the first changes state.
+			// Repeated calls still log, but only the first changes state and closes the socket.
 			if(isDisposed) return;
 			isDisposed = true;
+			if(disposing) {
+				socket.Close();
+			}
 		}
 
 		/// <summary>

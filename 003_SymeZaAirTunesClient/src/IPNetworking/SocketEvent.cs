@@ -92,6 +92,8 @@ namespace SymeZa.AirTunes.Client.IPNetworking
 		/// </summary>
 		/// <param name="disposing">if we are already disposing or not</param>
 		protected virtual void Dispose(bool disposing) {
+			if(isDisposed) return;
+			isDisposed = true;
 			WS2_32.WSACloseEvent(eventHandle);
 		}
 

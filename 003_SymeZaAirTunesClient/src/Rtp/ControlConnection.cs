@@ -221,12 +221,13 @@ namespace SymeZa.AirTunes.Client.Rtp
 			}
 			
 			// Example: timestamp 100000 with 1.5 s latency gives NowTimestamp 100000 - 66150 =
-			// 33850. The values are cut to 32 bits.
+			// 33850. The values are cut to 32 bits. Before the first periodic sync the timestamp is
+			// now, as that sync would make it.
 			return new SyncPacket(header)
 			{
 				NowTimestamp = (uint)timestamp - (uint)(44100.0 * latency.TotalSeconds),
 				NextTimestamp = (uint)timestamp,
-				CurrentTime = new RtpTimeField((TimeSpan)mLastSyncRTPTime)
+				CurrentTime = new RtpTimeField(mLastSyncRTPTime ?? RtpTiming.Now)
 			};
 		}
 		

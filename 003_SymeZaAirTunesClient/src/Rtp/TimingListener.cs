@@ -56,6 +56,11 @@ namespace SymeZa.AirTunes.Client.Rtp
 			RtpTimeField now = new RtpTimeField(RtpTiming.Now);
 
 			TimingPacket sentPacket = TimingPacket.PacketFromData(header, packetData);
+			if (sentPacket == null)
+			{
+				Logger.Write("Got malformed timing packet from {0}", remoteEndPoint);
+				return;
+			}
 
 			// The speaker's own send time goes back as the reference time, so the speaker can
 			// measure the round trip against the receive and send times stamped here.

@@ -9,8 +9,8 @@ namespace SymeZa.AirTunes.Client.Speakers
 	public class AudioBoard
 	{
 		/// <summary>
-		/// Flags for the speaker audio processor: audio reaches the speakers only with
-		/// MuteAirtunesVolume01 set and MuteAirtunesAudio clear.
+		/// Flags for the speaker audio processor: with either set, the speakers get silence in
+		/// place of the audio.
 		/// </summary>
 		[Flags]
 		public enum UpdateType : uint

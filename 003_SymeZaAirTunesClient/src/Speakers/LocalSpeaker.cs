@@ -181,18 +181,14 @@ namespace SymeZa.AirTunes.Client.Speakers
 				return;
 			}
 
-			if (mAudioPlayer == null)
-			{
-				return;
-			}
-
 			// Need to do it this way rather than in the base class since we don't do any networking
 			//	(and don't really want too in this instance)
 			ControlConnection.SharedListener().RemoveLocal(this);
 
 			SetState(SpeakerState.WaitingForDisconnect);
 
-			mAudioPlayer.StopPlay();
+			// A failed player reset leaves no player; the speaker is still disconnected.
+			mAudioPlayer?.StopPlay();
 
 			mPlaying = false;
 
@@ -200,7 +196,7 @@ namespace SymeZa.AirTunes.Client.Speakers
 			mAudioPlayerCloseSignaler.SignalClose();
 			// The close signal is raised before Stop so the player's shutdown can see it, and it
 			// is cleared afterwards so the same signaler can serve the next Connect.
-			mAudioPlayer.Stop();
+			mAudioPlayer?.Stop();
 			mAudioPlayerCloseSignaler.Reset();
 
 			SetState(SpeakerState.Disconnected);

@@ -494,8 +494,7 @@ namespace SymeZa.AirTunes.Client.Speakers
 
         /// <summary>
         /// Runs on the command thread. While not connected the value is only stored, and the
-        /// connect handshake sends mVolume itself. When muted, volume 0 is sent and mVolume is
-        /// kept.
+        /// connect handshake sends it itself. When muted, volume 0 is sent and mVolume is kept.
         /// </summary>
         void SetVolume()
         {
@@ -647,7 +646,7 @@ namespace SymeZa.AirTunes.Client.Speakers
                         }
                         throw;
                     }
-                    mRTSPConnection.RTSPVolume(mVolume);
+                    mRTSPConnection.RTSPVolume(mMuted ? 0.0f : mVolume);
 
                     OpenRTPAudioConnection();
                     // Reset before Connected is published, so ProcessAudio registers the control

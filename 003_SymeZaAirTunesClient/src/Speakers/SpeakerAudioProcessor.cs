@@ -81,12 +81,16 @@ namespace SymeZa.AirTunes.Client.Speakers
 
 		public void ProcessAudioBuffer(short[] buffer, uint processID)
 		{
-			if (mBufferList.ContainsKey(processID) == false)
+			RingBuffer<short> ringBuffer;
+			lock (mBufferList)
 			{
-				AddBufferForProcess(processID);
-			}
+				if (mBufferList.ContainsKey(processID) == false)
+				{
+					AddBufferForProcess(processID);
+				}
 
-			var ringBuffer = mBufferList[processID];
+				ringBuffer = mBufferList[processID];
+			}
 
 			try
 			{ ringBuffer.Write(buffer); }
@@ -131,7 +135,7 @@ namespace SymeZa.AirTunes.Client.Speakers
 		int ReallyProcessAudio(short[] buffer)
 		{
 			// Hijack -- send all zero's:
-			if (0 == (mFlags & (int)AudioBoard.UpdateType.MuteAirtunesVolume01) ||
+			if (0 != (mFlags & (int)AudioBoard.UpdateType.MuteAirtunesVolume01) ||
 			    0 != (mFlags & (int)AudioBoard.UpdateType.MuteAirtunesAudio))
 			{
 				// A zeroed array of the same length keeps the packet count and timestamp advancing

@@ -49,12 +49,19 @@ namespace SymeZa.AirTunes.Client.Utils
             //If we changed mCommandThreadCreated to 1 (it was 0) we should create the thread
             if (Interlocked.CompareExchange(ref mCommandThreadCreated,1,0) == 0)
             {
-                if (mCommandThread != null)
+                Thread oldThread = mCommandThread;
+                if (oldThread != null)
                 {
-                    Logger.Write("Warning: creating command thread when one already exists {0}", mCommandThread.ManagedThreadId);
+                    Logger.Write("Warning: creating command thread when one already exists {0}", oldThread.ManagedThreadId);
                 }
 
                 mCommandThread = new Thread(ThreadLoop);
+                // A worker that Terminate is still stopping takes its stop signal and exits
+                // before the new one starts, so only one worker runs the queue.
+                if (oldThread != null && oldThread != Thread.CurrentThread)
+                {
+                    oldThread.Join();
+                }
                 mCommandThread.Start();
                 Logger.Write("Created command thread {0} for {1}", mCommandThread.ManagedThreadId, mOwner);
             }
@@ -66,7 +73,9 @@ namespace SymeZa.AirTunes.Client.Utils
             // the thread once.
             if (Interlocked.CompareExchange(ref mCommandThreadCreated, 0, 1) == 1)
             {
-                Logger.Write("Terminating command thread {0}", mCommandThread.ManagedThreadId);
+                // A command enqueued meanwhile may start a new worker; only this one is stopped.
+                Thread thread = mCommandThread;
+                Logger.Write("Terminating command thread {0}", thread.ManagedThreadId);
                 // Pending commands are dropped first, so the worker reaches the sentinel without
                 // running them.
                 RemoveAllPending();
@@ -80,7 +89,7 @@ namespace SymeZa.AirTunes.Client.Utils
                 }
 
                 bool didJoin = true;
-                didJoin = mCommandThread.Join(mThreadTimeout);
+                didJoin = thread.Join(mThreadTimeout);
                 if (!didJoin)
                 {
                     /* thread was hanging, terminate it.     */
@@ -88,17 +97,17 @@ namespace SymeZa.AirTunes.Client.Utils
                        might not return if we just call abort, so interrupt it instead */
                     if (force)
                     {
-                        if (mCommandThread.ThreadState == ThreadState.WaitSleepJoin)
+                        if (thread.ThreadState == ThreadState.WaitSleepJoin)
                         {
-                            mCommandThread.Interrupt();
+                            thread.Interrupt();
                         }
                         else
                         {
-                            mCommandThread.Abort();
+                            thread.Abort();
                         }
                     }
                 }
-                mCommandThread = null;
+                Interlocked.CompareExchange(ref mCommandThread, null, thread);
             }
             else
             {
@@ -192,8 +201,11 @@ namespace SymeZa.AirTunes.Client.Utils
                 // has already been set to 0 there.
                 return;
             }
-            //If we exit the run loop, mark thread as not created
-            Interlocked.Exchange(ref mCommandThreadCreated, 0);
+            //If we exit the run loop, mark thread as not created, unless a newer worker owns the flag
+            if (mCommandThread == Thread.CurrentThread)
+            {
+                Interlocked.Exchange(ref mCommandThreadCreated, 0);
+            }
             Logger.Write("Command thread {0} exiting", Thread.CurrentThread.ManagedThreadId);
 
         }
