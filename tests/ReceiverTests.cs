@@ -53,8 +53,11 @@ namespace SymeZa.Tests
 
 					Assert.Equal(200, client.Send("SETUP", new Dictionary<string, string> { { "Transport", "RTP/AVP/UDP;unicast;control_port=6001;timing_port=6002" } }));
 					Assert.Matches("server_port=\\d+;control_port=\\d+;timing_port=\\d+", client.Headers["Transport"]);
-					// A transport without ports is a protocol error.
+					// A transport without ports, with a port that is not a number, or none at all
+					// is a protocol error.
 					Assert.Equal(500, client.Send("SETUP", new Dictionary<string, string> { { "Transport", "RTP/AVP/UDP" } }));
+					Assert.Equal(500, client.Send("SETUP", new Dictionary<string, string> { { "Transport", "control_port=x;timing_port=6002" } }));
+					Assert.Equal(500, client.Send("SETUP"));
 
 					Assert.Equal(200, client.Send("SET_PARAMETER", null, "volume: -15.000000\r\n"));
 					Assert.Equal(0.5f, connection.PlaybackVolume, 3);
@@ -154,6 +157,7 @@ namespace SymeZa.Tests
 			Assert.True(((PLBoolean)back["on"]).Boolean);
 			Assert.Equal(new byte[] { 1, 2, 250 }, ((PLData)back["blob"]).Data);
 			Assert.Equal("x", ((PLString)((PLArray)back["list"])[0]).String);
+			Assert.Contains("<string>a &lt; b &amp; c</string>", dict.ToString());
 
 			Assert.Throws<PListException>(() => new PLReader().Read(Encoding.UTF8.GetBytes("<plist><dict>")));
 		}

@@ -25,7 +25,7 @@ namespace SymeZa.AirTunes.Server.PList
 
 		public override string ToString()
 		{
-			return "<date>" + mDate.ToString("s", CultureInfo.InvariantCulture) + "Z</date>";
+			return "<date>" + mDate.ToUniversalTime().ToString("s", CultureInfo.InvariantCulture) + "Z</date>";
 		}
 		public string ElementName
 		{
@@ -33,7 +33,7 @@ namespace SymeZa.AirTunes.Server.PList
 		}
 		public string ElementString
 		{
-			get { return mDate.ToString("s", CultureInfo.InvariantCulture) + "Z"; }
+			get { return mDate.ToUniversalTime().ToString("s", CultureInfo.InvariantCulture) + "Z"; }
 		}
 
 		public void Parse(string value)

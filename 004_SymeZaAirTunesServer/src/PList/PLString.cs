@@ -26,7 +26,7 @@ namespace SymeZa.AirTunes.Server.PList
 
 		public override string ToString()
 		{
-			return "<string>" + mString + "</string>";
+			return "<string>" + System.Security.SecurityElement.Escape(mString) + "</string>";
 		}
 		public string ElementName
 		{

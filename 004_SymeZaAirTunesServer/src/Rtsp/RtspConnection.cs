@@ -251,7 +251,8 @@ namespace SymeZa.AirTunes.Server.Rtsp
 
 		private void ExtractTransportHeader(string transportHeader)
 		{
-			string[] stuffs = transportHeader.Split(';');
+			// A missing header, or a port that is not a number, leaves the port unfound.
+			string[] stuffs = (transportHeader ?? string.Empty).Split(';');
 
 			int control_port = -1;
 			int timing_port = -1;
@@ -260,9 +261,9 @@ namespace SymeZa.AirTunes.Server.Rtsp
 				string control_prefix = "control_port=";
 				string timing_prefix = "timing_port=";
 				if (stuff.StartsWith(control_prefix, StringComparison.OrdinalIgnoreCase))
-					control_port = Convert.ToInt32(stuff.Substring(control_prefix.Length), CultureInfo.InvariantCulture);
+					Int32.TryParse(stuff.Substring(control_prefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out control_port);
 				else if (stuff.StartsWith(timing_prefix, StringComparison.OrdinalIgnoreCase))
-					timing_port = Convert.ToInt32(stuff.Substring(timing_prefix.Length), CultureInfo.InvariantCulture);
+					Int32.TryParse(stuff.Substring(timing_prefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out timing_port);
 			}
 			
 			if (control_port <= 0 || control_port > 65535 || timing_port <= 0 || timing_port > 65535)
@@ -276,11 +277,11 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			ExtractTransportHeader(request.GetHeaderValue("Transport"));
 
 			int controlPort = -1, timingPort = -1, serverPort = -1;
-			if (!mDelegate.GetLocalPorts(out controlPort, out timingPort, out serverPort))
+			if (!mDelegate.GetLocalPorts(out serverPort, out controlPort, out timingPort))
 				throw new ProtocolException("Ports not available");
 
 			string transportHeader = string.Format(CultureInfo.InvariantCulture, "RTP/AVP/UDP;unicast;interleaved=0-1;mode=record;server_port={0};control_port={1};timing_port={2}",
-				controlPort, timingPort, serverPort);
+				serverPort, controlPort, timingPort);
 			stdDict.Add("Transport", transportHeader);
 			stdDict.Add("Session", "1");
 			int latency = (int)((RtpAudioPacketPlayer.Latency) * 44100);
@@ -351,16 +352,15 @@ namespace SymeZa.AirTunes.Server.Rtsp
 		private RtspResponse ResponseForSetAlbumArtRequest(RtspRequest request, Dictionary<string, string> stdDict)
 		{
 			Image image = null;
-			using (var imageStream	= new MemoryStream(request.Body))
+			// The stream is not disposed: an image reads from its stream for as long as it lives.
+			var imageStream	= new MemoryStream(request.Body);
+			try
 			{
-				try
-				{
-					image = Image.FromStream(imageStream);	
-				}
-				catch (ArgumentException)
-				{
-					return new RtspResponse(500, "Internal Server Error", stdDict, null);
-				}
+				image = Image.FromStream(imageStream);	
+			}
+			catch (ArgumentException)
+			{
+				return new RtspResponse(500, "Internal Server Error", stdDict, null);
 			}
 
 			mDelegate.SetMetadataImage(image);
