@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -41,6 +42,12 @@ namespace SymeZa.Tests
 			return (IAirfoil)Marshal.GetObjectForIUnknown(airfoil);
 		}
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void AbandonWithHandler(AFMainWindow window)
+		{
+			new AirfoilApp(window).SetEventHandler(new Events());
+		}
+
 		[Fact]
 		public void ComClientListsConnectsAndHearsOfSpeakers()
 		{
@@ -60,6 +67,11 @@ namespace SymeZa.Tests
 			Server server = null;
 			try
 			{
+				// An instance whose client let go with its handler still set is finalised.
+				int references = service.ExternalReferences();
+				AbandonWithHandler(window);
+				Assert.True(TestReceiver.WaitFor(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return service.ExternalReferences() == references; }, 5));
+
 				IAirfoil airfoil = CreateAirfoil();
 				Events events = new Events();
 				airfoil.SetEventHandler(events);

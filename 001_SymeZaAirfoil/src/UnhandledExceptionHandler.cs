@@ -59,10 +59,10 @@ namespace SymeZa.Airfoil
 					// Without a dump file, the type, message and stack trace go into the alert
 					// itself so the details are not lost.
 					message = String.Format("Oh no! {0} crashed! We're terribly sorry about this. " +
-						"We were unable to generate a crash debug file, please contact the developers with the following information:" +
+						"We were unable to generate a crash debug file, please contact the developers with the following information:{1}",
+						Assembly.GetExecutingAssembly().GetName().Name,
 						Environment.NewLine + Environment.NewLine + exceptionType + Environment.NewLine +
-						(exception == null ? "no info" : exception.Message + exception.StackTrace),
-						Assembly.GetExecutingAssembly().GetName().Name);
+						(exception == null ? "no info" : exception.Message + exception.StackTrace));
 				}
 
 

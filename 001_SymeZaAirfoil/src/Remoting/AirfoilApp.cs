@@ -26,6 +26,8 @@ namespace SymeZa.Airfoil.Remoting
         private ISpeakerCollection mSpeakerCollection = null;
         private IAirfoilEvents mEventHandler = null;
         private Dictionary<string, ISpeaker> mIdToISpeakerDictionary = new Dictionary<string, ISpeaker>();
+        private EventHandler<SpeakerCabinetEventArgs> mWillRemoveSpeakerHandler;
+        private EventHandler<SpeakerCabinetEventArgs> mDidAddSpeakerHandler;
 
         internal AirfoilApp(AFMainWindow afMainWindow)
         {
@@ -122,20 +124,24 @@ namespace SymeZa.Airfoil.Remoting
 
         private void RegisterEvents()
         {
-            // Each delegate made here compares equal to the one made in UnregisterEvents, so the
-            // -= there removes this exact subscription.
+            // The cabinet's handlers hold this object only weakly, so a COM client that lets go of
+            // it without clearing its handler still lets the finaliser run and detach them. The
+            // same delegates are kept for the -= in UnregisterEvents.
+            WeakReference<AirfoilApp> weakThis = new WeakReference<AirfoilApp>(this);
+            mWillRemoveSpeakerHandler = (sender, e) => { if (weakThis.TryGetTarget(out AirfoilApp app)) app.SpeakerCabinet_WillRemoveSpeaker(sender, e); };
+            mDidAddSpeakerHandler = (sender, e) => { if (weakThis.TryGetTarget(out AirfoilApp app)) app.SpeakerCabinet_DidAddSpeaker(sender, e); };
             mAFMainWindow.SpeakerController.SpeakerCabinet.WillRemoveSpeaker
-                += new EventHandler<SpeakerCabinetEventArgs>(SpeakerCabinet_WillRemoveSpeaker);
+                += mWillRemoveSpeakerHandler;
             mAFMainWindow.SpeakerController.SpeakerCabinet.DidAddSpeaker +=
-                new EventHandler<SpeakerCabinetEventArgs>(SpeakerCabinet_DidAddSpeaker);
+                mDidAddSpeakerHandler;
         }
 
         private void UnregisterEvents()
         {
             mAFMainWindow.SpeakerController.SpeakerCabinet.WillRemoveSpeaker
-                -= new EventHandler<SpeakerCabinetEventArgs>(SpeakerCabinet_WillRemoveSpeaker);
+                -= mWillRemoveSpeakerHandler;
             mAFMainWindow.SpeakerController.SpeakerCabinet.DidAddSpeaker -=
-                new EventHandler<SpeakerCabinetEventArgs>(SpeakerCabinet_DidAddSpeaker);
+                mDidAddSpeakerHandler;
         }
 
         // Private method used by child collections to get a cached ISpeaker instance from its backing speaker object.

@@ -24,7 +24,7 @@ namespace SymeZa.Airfoil.Remoting
 		[Flags]
 		public enum REGCLS : uint
 		{
-			SINGLEUSE = 0,
+			MULTIPLEUSE = 1,
 			SUSPENDED = 4
 		}
 

@@ -47,6 +47,9 @@ namespace SymeZa.Airfoil.Utils
 		[DllImport("user32.dll", ExactSpelling=true, SetLastError=true)]
 		internal static extern bool ExitWindowsEx(int flg, int rea); 
 
+		[DllImport("kernel32.dll", ExactSpelling=true, SetLastError=true)]
+		internal static extern bool CloseHandle(IntPtr h);
+
 		/// <summary>
 		/// Perform shutdown action.
 		/// </summary>
@@ -72,6 +75,7 @@ namespace SymeZa.Airfoil.Utils
 			// The value passed in is any combination of the EWX flags above, for example
 			// EWX_REBOOT | EWX_FORCE.
 			ExitWindowsEx(flg, 0); 
+			CloseHandle(htok);
 		}
 	}
 }

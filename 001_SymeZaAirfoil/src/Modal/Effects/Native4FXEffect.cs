@@ -59,10 +59,10 @@ namespace SymeZa.Airfoil.Modal.Effects
 		#endregion
 
 		[DllImport("kernel32.dll", EntryPoint = "GetProcAddress", ExactSpelling = true,
-		CharSet = CharSet.Ansi)]
+		CharSet = CharSet.Ansi, SetLastError = true)]
 		public static extern IntPtr GetProcAddress(IntPtr hModule, string procName);
 
-		[DllImport("kernel32")]
+		[DllImport("kernel32", SetLastError = true)]
 		private static extern IntPtr LoadLibrary(String lpFileName);
 
 
