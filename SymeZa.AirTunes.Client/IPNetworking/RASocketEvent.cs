@@ -104,5 +104,5 @@ namespace SymeZa.AirTunes.Client.IPNetworking
 			Dispose(false);
 		}
 		#endregion
-	} // \class SocketEvent
+	} // \class RASocketEvent
 } // \namespace SymeZa.AirTunes.Client.IPNetworking
