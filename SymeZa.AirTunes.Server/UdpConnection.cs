@@ -113,7 +113,7 @@ namespace SymeZa.AirTunes.Server
 				{
 					IPEndPoint endPoint = new IPEndPoint( IPAddress.Any, 0 );
 					// Read a message
-					byte[] messageData = mUdpClientReader.RecieveMessage( ref endPoint );
+					byte[] messageData = mUdpClientReader.ReceiveMessage( ref endPoint );
 
 					// Raised before parsing, so it fires for every datagram, including ones later
 					// rejected.

@@ -25,10 +25,10 @@ namespace SymeZa.AirTunes.Client.IPNetworking {
 		//	-------------------------
 		public String ReadLine ()
 		{
-			String poorString = null;
+			String line = null;
 			// Each pass reads at most 4096 more bytes, so a long line takes several reads before
 			// CRLF is found.
-			while((poorString = ReadLineFromBuffer ()) == null) {
+			while((line = ReadLineFromBuffer ()) == null) {
 				try {
 					ReadOnce ();
 				} catch (System.IO.IOException) {
@@ -38,7 +38,7 @@ namespace SymeZa.AirTunes.Client.IPNetworking {
 				}
 			}
 
-			return poorString;
+			return line;
 		}
 
 		//	-------------------------

@@ -17,18 +17,18 @@ namespace SymeZa.AirTunes.Client.Rtp {
 			
 			//	Values
 			double integerValue = (long)fullValue;
-			double declValue = fullValue - integerValue;
+			double fractionValue = fullValue - integerValue;
 			
 			//	Add to epoch the number of seconds since 1900
 			integerValue += RtpHelper.SecondsFrom1900To1970;
 			
 			//	Multiply -- for bitwaise shifting
-			declValue *= RtpHelper.MaxUintPlus1;
+			fractionValue *= RtpHelper.MaxUintPlus1;
 			
 			//	Convert
 			Integer = (uint)integerValue;
 			// Scaling by 2^32 turns 0.5 seconds into a fraction of 2147483648.
-			Fraction = (uint)declValue;
+			Fraction = (uint)fractionValue;
 		}
 
 		//	To timespan

@@ -74,10 +74,10 @@ namespace SymeZa.AirTunes.Client.Rtp
 
 			byte[] packetBytes = sentPacket.PacketData;
 
-			int packetsSent = Send(packetBytes, remoteEndPoint);
+			int bytesSent = Send(packetBytes, remoteEndPoint);
 
-			if (packetsSent != packetBytes.Length)
-				Logger.Write("Timing packet didn't send packets correctly {0} vs {1}", new object[] { packetData.Length, packetsSent });
+			if (bytesSent != packetBytes.Length)
+				Logger.Write("Timing packet didn't send packets correctly {0} vs {1}", new object[] { packetData.Length, bytesSent });
 		}
 
 		protected override bool AcceptsPayloadType(byte payloadType)

@@ -9,7 +9,7 @@ namespace SymeZa.AirTunes.Client.Rtp
         private RtpHeader mRTPHeader;
 		private UInt32 mTimestamp = 0;
 		private RtpTimeField mReferenceTime;
-		private RtpTimeField mReceievedTime;
+		private RtpTimeField mReceivedTime;
 		private RtpTimeField mSendTime;
 
 		/// <summary>
@@ -36,10 +36,10 @@ namespace SymeZa.AirTunes.Client.Rtp
 			mReferenceTime.Fraction = BitConverter.ToUInt32(packetData, 12);
 
 			Endian.LEArray(packetData, 16, 4);
-			mReceievedTime.Integer = BitConverter.ToUInt32(packetData, 16);
+			mReceivedTime.Integer = BitConverter.ToUInt32(packetData, 16);
 
 			Endian.LEArray(packetData, 20, 4);
-			mReceievedTime.Fraction = BitConverter.ToUInt32(packetData, 20);
+			mReceivedTime.Fraction = BitConverter.ToUInt32(packetData, 20);
 
 			Endian.LEArray(packetData, 24, 4);
 			mSendTime.Integer = BitConverter.ToUInt32(packetData, 24);
@@ -81,12 +81,12 @@ namespace SymeZa.AirTunes.Client.Rtp
 				Endian.LEArray(refFracData);
 				Array.Copy(refFracData, 0, packetData, 12, 4);
 
-				Byte[] revIntData = BitConverter.GetBytes(mReceievedTime.Integer);
-				Endian.LEArray(revIntData);
-				Array.Copy(revIntData, 0, packetData, 16, 4);
-				Byte[] revFracData = BitConverter.GetBytes(mReceievedTime.Fraction);
-				Endian.LEArray(revFracData);
-				Array.Copy(revFracData, 0, packetData, 20, 4);
+				Byte[] recvIntData = BitConverter.GetBytes(mReceivedTime.Integer);
+				Endian.LEArray(recvIntData);
+				Array.Copy(recvIntData, 0, packetData, 16, 4);
+				Byte[] recvFracData = BitConverter.GetBytes(mReceivedTime.Fraction);
+				Endian.LEArray(recvFracData);
+				Array.Copy(recvFracData, 0, packetData, 20, 4);
 
 				Byte[] sendIntData = BitConverter.GetBytes(mSendTime.Integer);
 				Endian.LEArray(sendIntData);
@@ -118,8 +118,8 @@ namespace SymeZa.AirTunes.Client.Rtp
 
 		public RtpTimeField ReceivedTime
 		{
-			get { return mReceievedTime; }
-			set { mReceievedTime = value; }
+			get { return mReceivedTime; }
+			set { mReceivedTime = value; }
 		}
 
 		public RtpTimeField SentTime

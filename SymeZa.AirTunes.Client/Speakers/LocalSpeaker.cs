@@ -312,18 +312,18 @@ namespace SymeZa.AirTunes.Client.Speakers
 			}
 
 			// Each 16-bit sample is split low byte first, so 0x1234 becomes 0x34, 0x12.
-			byte[] d = new byte[data.Length * 2];
+			byte[] pcm = new byte[data.Length * 2];
 			for (var i = 0; i < data.Length; i++)
 			{
-				d[i * 2] = (byte)(data[i] & 0x00ff);
-				d[i * 2 + 1] = (byte)(data[i] >> 8 & 0x00ff);
+				pcm[i * 2] = (byte)(data[i] & 0x00ff);
+				pcm[i * 2 + 1] = (byte)(data[i] >> 8 & 0x00ff);
 			}
 
 			// The RTP timestamp counts samples at 44100 per second, so 88200 maps to 2.0 seconds.
-			mAudioPlayer.Play(d, (double)timestamp / 44100f);
+			mAudioPlayer.Play(pcm, (double)timestamp / 44100f);
 
 			// This is true only when the sample count is odd, since two samples make 4 bytes.
-			if (d.Length % 4 != 0)
+			if (pcm.Length % 4 != 0)
 			{
 				Logger.Write("OH NO DATA NOT BLOCK ALIGNED!");
 			}

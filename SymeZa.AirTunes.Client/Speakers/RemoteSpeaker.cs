@@ -184,11 +184,11 @@ namespace SymeZa.AirTunes.Client.Speakers
             // supports wins. Matching is exact, so a surrounding space or different case does not
             // match.
             string[] availableFormats = availableFormatString.Split(',');
-            List<string> ouracceptedFormats = new List<string>(new[] { kALACFormatString, kL16FormatString });
+            List<string> ourAcceptedFormats = new List<string>(new[] { kALACFormatString, kL16FormatString });
 
             foreach (string remoteFormat in availableFormats)
             {
-                if (ouracceptedFormats.Contains(remoteFormat))
+                if (ourAcceptedFormats.Contains(remoteFormat))
                 {
                     Logger.Write("Using format: {0}", remoteFormat);
                     return remoteFormat;
@@ -783,7 +783,7 @@ namespace SymeZa.AirTunes.Client.Speakers
             mCommandThread.EnqueueDelegate(SendMetadata, null);
         }
 
-        void mMetadataProvider_MetaDataDidUpdate(Object sender, EventArgs e)
+        void mMetadataProvider_MetadataDidUpdate(Object sender, EventArgs e)
         {
             mCommandThread.EnqueueDelegate(SendMetadata, null);
         }
@@ -835,7 +835,7 @@ namespace SymeZa.AirTunes.Client.Speakers
             {
                 // The handler is unsubscribed first, so no new metadata sends are queued while
                 // shutting down.
-                mMetadataProvider.MetadataDidUpdate -= mMetadataProvider_MetaDataDidUpdate;
+                mMetadataProvider.MetadataDidUpdate -= mMetadataProvider_MetadataDidUpdate;
                 DisconnectNow();
                 // Waits at most one second for the command thread to stop.
                 mCommandThread.ThreadTerminateTimeout = TimeSpan.FromSeconds(1.0);
@@ -882,7 +882,7 @@ namespace SymeZa.AirTunes.Client.Speakers
                 mCachedTXT[item.Key] = item;
             }
             mMetadataProvider = metadataProvider;
-            mMetadataProvider.MetadataDidUpdate += mMetadataProvider_MetaDataDidUpdate;
+            mMetadataProvider.MetadataDidUpdate += mMetadataProvider_MetadataDidUpdate;
             {
                 // The service name is split at the first '@'. The part before it becomes the MAC
                 // address and the rest the display name. For example, "AA11@Kitchen" gives "AA11"

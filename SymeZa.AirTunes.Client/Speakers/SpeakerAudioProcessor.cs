@@ -168,9 +168,9 @@ namespace SymeZa.AirTunes.Client.Speakers
 				while (mThreadStop == false)
 				{
 					// Separate: For each process, get AudioRtpPacketizer.ShortsPerPacket:
-					int minCount = -1;
+					int longestRead = -1;
 
-					var annoyingList = new List<short[]>();
+					var reads = new List<short[]>();
 
 					lock (mBufferList)
 					{
@@ -182,25 +182,25 @@ namespace SymeZa.AirTunes.Client.Speakers
 							var shortArray = buffer.ReadMin(AudioRtpPacketizer.ShortsPerPacket);
 							if (shortArray != null && shortArray.Length > 0)
 							{
-								// Despite the name this keeps the longest read, so summed fits
-								// every array and shorter reads fill only its start.
-								minCount = Math.Max(minCount, shortArray.Length);
-								annoyingList.Add(shortArray);
+								// summed is as long as the longest read, so it fits every array
+								// and shorter reads fill only its start.
+								longestRead = Math.Max(longestRead, shortArray.Length);
+								reads.Add(shortArray);
 							}
 						}
 					}
 
 					short[] summed = null;
 
-					if (minCount > 0)
+					if (longestRead > 0)
 					{
-						summed = new short[minCount];
+						summed = new short[longestRead];
 					}
 
 					// Sum all elements of the array:
 					if (summed != null)
 					{
-						foreach (var shortArray in annoyingList)
+						foreach (var shortArray in reads)
 						{
 							for (int i = 0; i < shortArray.Length; i++)
 							{
@@ -226,8 +226,8 @@ namespace SymeZa.AirTunes.Client.Speakers
 						// Write silence if necessary
 						if (mLastAudioPacket.AddSeconds(kAirTunesSilenceTimeout) < DateTime.Now)
 						{
-							var stream = new short [10240];
-							ReallyProcessAudio(stream);
+							var silence = new short [10240];
+							ReallyProcessAudio(silence);
 							mLastAudioPacket = DateTime.Now;
 						}
 					}

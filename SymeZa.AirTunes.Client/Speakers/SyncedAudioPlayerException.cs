@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace SymeZa.AirTunes.Client.Speakers
 {
 	/// <summary>
-	/// Exception thrown by <see cref="SyncedAudioPlayer"/>.
+	/// Exception thrown by <see cref="ISyncedAudioPlayer"/>.
 	/// </summary>
 	public class SyncedAudioPlayerException : Exception
 	{

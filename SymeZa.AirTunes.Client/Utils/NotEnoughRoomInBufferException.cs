@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace SymeZa.AirTunes.Client.Utils
 {
 	/// <summary>
-	/// Exception that represents buffer overflow in <see cref="AudioBufferPool"/>.
+	/// Exception that represents buffer overflow in <see cref="RingBuffer{T}"/>.
 	/// </summary>
 	[Serializable]
 	public class NotEnoughRoomInBufferException : Exception

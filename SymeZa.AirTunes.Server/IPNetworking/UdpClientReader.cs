@@ -26,8 +26,8 @@ namespace SymeZa.AirTunes.Server.IPNetworking
 		/// Same as UdpClient::Receive except will also respond to signals to stop.
 		/// If stopped this way, will throw SyncClosedException
 		/// </summary>
-		/// <returns>The message recieived</returns>
-		public byte[] RecieveMessage(ref IPEndPoint remoteEP)
+		/// <returns>The message received</returns>
+		public byte[] ReceiveMessage(ref IPEndPoint remoteEP)
 		{
 			try
 			{
@@ -37,11 +37,11 @@ namespace SymeZa.AirTunes.Server.IPNetworking
 			}
 			catch (IOException e)
 			{
-				throw new AirTunesConnectionClosedException("IO exception on RecieveMessage", e);
+				throw new AirTunesConnectionClosedException("IO exception on ReceiveMessage", e);
 			}
 			catch (SocketException e)
 			{
-				throw new AirTunesConnectionClosedException("SocketException exception on RecieveMessage", e);
+				throw new AirTunesConnectionClosedException("SocketException exception on ReceiveMessage", e);
 			}
 		}
 	}

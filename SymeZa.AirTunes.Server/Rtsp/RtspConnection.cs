@@ -227,20 +227,20 @@ namespace SymeZa.AirTunes.Server.Rtsp
 							string rhs2	= rhs.Substring(eqloc+1);
 							if (lhs2 == "fmtp")
 							{
-								string[] stuff = rhs2.Split(' ');
+								string[] fmtpFields = rhs2.Split(' ');
 								try
 								{
-									uint spPacket = UInt32.Parse(stuff[1], CultureInfo.InvariantCulture);
+									uint spPacket = UInt32.Parse(fmtpFields[1], CultureInfo.InvariantCulture);
 									Logger.Write("Got samples per packet: {0}", spPacket);
 									mDelegate.SetSamplesPerPacket(spPacket);
 								}
 								catch (FormatException e)
 								{
-									Logger.Write("Couldn't parse samples per packet: {0}. {1}", stuff[1], e);
+									Logger.Write("Couldn't parse samples per packet: {0}. {1}", fmtpFields[1], e);
 								}
 								catch (OverflowException e)
 								{
-									Logger.Write("Couldn't parse samples per packet: {0}. {1}", stuff[1], e);
+									Logger.Write("Couldn't parse samples per packet: {0}. {1}", fmtpFields[1], e);
 								}
 							}
 						}
@@ -252,22 +252,22 @@ namespace SymeZa.AirTunes.Server.Rtsp
 		private void ExtractTransportHeader(string transportHeader)
 		{
 			// A missing header, or a port that is not a number, leaves the port unfound.
-			string[] stuffs = (transportHeader ?? string.Empty).Split(';');
+			string[] parts = (transportHeader ?? string.Empty).Split(';');
 
 			int control_port = -1;
 			int timing_port = -1;
-			foreach (string stuff in stuffs)
+			foreach (string part in parts)
 			{
 				string control_prefix = "control_port=";
 				string timing_prefix = "timing_port=";
-				if (stuff.StartsWith(control_prefix, StringComparison.OrdinalIgnoreCase))
-					Int32.TryParse(stuff.Substring(control_prefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out control_port);
-				else if (stuff.StartsWith(timing_prefix, StringComparison.OrdinalIgnoreCase))
-					Int32.TryParse(stuff.Substring(timing_prefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out timing_port);
+				if (part.StartsWith(control_prefix, StringComparison.OrdinalIgnoreCase))
+					Int32.TryParse(part.Substring(control_prefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out control_port);
+				else if (part.StartsWith(timing_prefix, StringComparison.OrdinalIgnoreCase))
+					Int32.TryParse(part.Substring(timing_prefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out timing_port);
 			}
 			
 			if (control_port <= 0 || control_port > 65535 || timing_port <= 0 || timing_port > 65535)
-				throw new ProtocolException("Coldn't find timing port or control port");
+				throw new ProtocolException("Couldn't find timing port or control port");
 
 			mDelegate.SetRemotePorts(control_port, timing_port);
 		}

@@ -117,7 +117,7 @@ namespace SymeZa.Airfoil.Remoting
 		}
 
 		#endregion
-		#region Windows Class Registratiom
+		#region Windows Class Registration
 
 		public static void RegisterInRegistry ()
 		{
@@ -129,9 +129,9 @@ namespace SymeZa.Airfoil.Remoting
 						typeof (AirfoilApp)).ToString ("B")
 					))
 			{
-				using (RegistryKey inprocServer32 = key.CreateSubKey ("LocalServer32"))
+				using (RegistryKey localServer32 = key.CreateSubKey ("LocalServer32"))
 				{
-					inprocServer32.SetValue (null, Application.ExecutablePath);
+					localServer32.SetValue (null, Application.ExecutablePath);
 				}
 			}
 			// Remove any in-process entry so COM starts this executable out of process; passing

@@ -5,7 +5,7 @@ using SymeZa.AirTunes.Server.IPNetworking;
 namespace SymeZa.AirTunes.Server.Rtp.Audio
 {
 	/// <summary>
-	/// RtpAudioConnection - This class processes audio IPNetworking.  It does this by starting
+	/// RtpAudioConnection - This class processes audio networking.  It does this by starting
 	/// a thread which reads packets off of a UDP port, then passes them through to the
 	/// RtpAudioPacketPlayer which is in charge of playing them.  When there is a missing packet, it is
 	/// ignored; the demux is handling replacing with a silent packet.

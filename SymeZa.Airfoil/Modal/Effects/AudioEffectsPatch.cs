@@ -86,7 +86,7 @@ namespace SymeZa.Airfoil.Modal.Effects
             if (this.IsZero || mBypass)
                 return this.ShortAsByteBufferToShortBuffer(buffer);
 
-            float[][] floatBuffer = this.ShortAsByteBufferToFloatBufer(buffer);
+            float[][] floatBuffer = this.ShortAsByteBufferToFloatBuffer(buffer);
 
             // The order is EQ, then balance, then gain. Gain is applied last, so it scales
             // whatever the EQ has boosted.
@@ -187,7 +187,7 @@ namespace SymeZa.Airfoil.Modal.Effects
 
         // This will convert a byte buffer that's actually representing samples as 16-bit shorts
         // into the floating point format used by the FX system & vice-versa
-        private float[][] ShortAsByteBufferToFloatBufer(byte[] buffer)
+        private float[][] ShortAsByteBufferToFloatBuffer(byte[] buffer)
         {
             float divisor = 1f / 32767f;
 
