@@ -51,7 +51,7 @@ namespace SymeZa.AirTunes.Server
 			// system picks any free port; Port reports the port actually bound.
 			if ( mUdpClient == null )
 			{
-				mUdpClient = new UdpClient( ( int )0 );
+				mUdpClient = new UdpClient( 0 );
 			}
 			Logger.Write( "{0} - setup UDP connection on {1}", GetType(), this.mUdpClient.Client.LocalEndPoint );
 

@@ -22,9 +22,7 @@ namespace mAlac
 
         public byte[] DecodeFrame(byte[] inBuffer)
         {
-            byte[] outBuffer = null;
-            outBuffer = Module.decode_frame(mAlacFile, inBuffer);
-            return outBuffer;
+            return Module.decode_frame(mAlacFile, inBuffer);
         }
 
         private void Free()

@@ -182,9 +182,7 @@ namespace SymeZa.AirTunes.Client.Alac
 		{
 			get
 			{
-				uint maxoutputbytes = 0;
-
-				maxoutputbytes = this.MaxSamplesPerFrame * (uint)this.bytespersample;
+				uint maxoutputbytes = this.MaxSamplesPerFrame * (uint)this.bytespersample;
 
 				// this is what ALAC does
 				maxoutputbytes = (uint)(maxoutputbytes * 1.5f);

@@ -314,10 +314,9 @@ namespace SymeZa.AirTunes.Client.Daap
                 return 0;
             }
 
-            uint num = (((((uint)chars[0]) << 24) |
+            return (((((uint)chars[0]) << 24) |
                 (((uint)chars[1]) << 16)) |
                 (((uint)chars[2]) << 8)) | ((uint)chars[3]);
-            return num;
         }
 
         /// <summary>

@@ -190,7 +190,7 @@ namespace SymeZa.AirTunes.Client.IPNetworking {
 			// The finalizer path skips the event, since other managed objects may already be
 			// finalized.
 			if (disposing) {
-				((IDisposable)mStoppingEvent).Dispose();
+				mStoppingEvent.Dispose();
 			}
 
 		}

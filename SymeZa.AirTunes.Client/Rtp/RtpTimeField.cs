@@ -38,13 +38,11 @@ namespace SymeZa.AirTunes.Client.Rtp {
 			
 				// Reverses the constructor: fraction over 2^32 plus whole seconds, minus the 1900
 				// offset.
-				timeSpan += (double)Fraction / RtpHelper.MaxUintPlus1;
-				timeSpan += (double)Integer;
+				timeSpan += Fraction / RtpHelper.MaxUintPlus1;
+				timeSpan += Integer;
 				timeSpan -= RtpHelper.SecondsFrom1900To1970;
 				
-				TimeSpan time = TimeSpan.FromSeconds (timeSpan);
-			
-				return time;
+				return TimeSpan.FromSeconds (timeSpan);
 			}
 		}
 

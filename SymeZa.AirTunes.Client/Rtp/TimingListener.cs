@@ -52,7 +52,7 @@ namespace SymeZa.AirTunes.Client.Rtp
 
 			StatisticsManager.SharedManager().PostEvent(StatisticsEvent.PacketReceived, "Timing", remoteEndPoint.Address);
 
-			Logger.Write(LogVerbosity.Verbose, "Timing listener received packet from {0}", new object[] { remoteEndPoint });
+			Logger.Write(LogVerbosity.Verbose, "Timing listener received packet from {0}", remoteEndPoint);
 			RtpTimeField now = new RtpTimeField(RtpTiming.Now);
 
 			TimingPacket sentPacket = TimingPacket.PacketFromData(header, packetData);
@@ -77,7 +77,7 @@ namespace SymeZa.AirTunes.Client.Rtp
 			int bytesSent = Send(packetBytes, remoteEndPoint);
 
 			if (bytesSent != packetBytes.Length)
-				Logger.Write("Timing packet didn't send packets correctly {0} vs {1}", new object[] { packetData.Length, bytesSent });
+				Logger.Write("Timing packet didn't send packets correctly {0} vs {1}", packetData.Length, bytesSent);
 		}
 
 		protected override bool AcceptsPayloadType(byte payloadType)

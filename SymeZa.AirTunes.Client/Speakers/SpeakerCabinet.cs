@@ -149,7 +149,7 @@ namespace SymeZa.AirTunes.Client.Speakers
     
     void DoRemoveSpeaker(Speaker speaker)
     {
-    	Logger.Write("{0}::{1}({2})", new object[]{"SpeakerCabinet", "DoRemoveSpeaker", speaker});	
+    	Logger.Write("{0}::{1}({2})", "SpeakerCabinet", "DoRemoveSpeaker", speaker);	
     	// The speaker is disconnected before any remove handler runs. It is disposed only after
     	// the did-remove handlers, so they still get a live object.
     	speaker.DisconnectNow();
@@ -200,7 +200,7 @@ namespace SymeZa.AirTunes.Client.Speakers
     void OnServiceRemoved(object o, Mono.Zeroconf.ServiceBrowseEventArgs args)
     {
     	RemoteSpeaker speaker = RemoteSpeakerForNetService(args.Service);
-    	Logger.Write("Removing service {0} -> speaker {1}", new object[]{args.Service.Name, speaker});
+    	Logger.Write("Removing service {0} -> speaker {1}", args.Service.Name, speaker);
       if (speaker != null) {      
 				DoRemoveSpeaker(speaker);
       }
@@ -208,7 +208,7 @@ namespace SymeZa.AirTunes.Client.Speakers
 
     void OnServiceAdded(object o, Mono.Zeroconf.ServiceBrowseEventArgs args)
     {
-    	Logger.Write("{0}: {1}", new object[]{"OnServiceAdded", args.Service.Name});
+    	Logger.Write("{0}: {1}", "OnServiceAdded", args.Service.Name);
 			// Remote speakers are matched by raw service name, so a name that is already listed is
 			// not resolved again.
 			if (RemoteSpeakerForNetService(args.Service) != null) {
@@ -219,13 +219,13 @@ namespace SymeZa.AirTunes.Client.Speakers
         args.Service.Resolved += OnServiceResolved;
         args.Service.Resolve();
       } catch (Exception e) {
-        Logger.Write("Problem resolving Bonjour service: {0}", new object[]{e});
+        Logger.Write("Problem resolving Bonjour service: {0}", e);
       }
     }
 
     void OnServiceResolved(object o, Mono.Zeroconf.ServiceResolvedEventArgs args)
     {
-    	Logger.Write("{0}: {1}", new object[]{"OnServiceResolved", args.Service.Name});
+    	Logger.Write("{0}: {1}", "OnServiceResolved", args.Service.Name);
 
 			// Checked again after resolving. The same name can resolve more than once, from both
 			// service types or repeated announcements, before the speaker is listed.

@@ -88,8 +88,7 @@ namespace SymeZa.AirTunes.Client.Utils
                     Monitor.Pulse(mCommandQueue);
                 }
 
-                bool didJoin = true;
-                didJoin = thread.Join(mThreadTimeout);
+                bool didJoin = thread.Join(mThreadTimeout);
                 if (!didJoin)
                 {
                     /* thread was hanging, terminate it.     */

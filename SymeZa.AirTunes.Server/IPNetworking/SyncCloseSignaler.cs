@@ -58,7 +58,7 @@ namespace SymeZa.AirTunes.Server.IPNetworking
 		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
-				((IDisposable)mStoppingEvent).Dispose();
+				mStoppingEvent.Dispose();
 		}
 
 		~SyncCloseSignaler() {

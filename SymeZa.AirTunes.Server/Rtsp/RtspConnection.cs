@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Net.Sockets;
 using System.Collections.Generic;
-using System.Text;
 using System.Drawing;
 using System.Globalization;
 using System.Runtime.CompilerServices;
@@ -296,21 +295,18 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			for (int i = 0; i < numPairs; i++) 
 				mDelegate.SetParameter(set_params[i*2], set_params[i*2+1]);
 
-			RtspResponse reply = new RtspResponse(200, "OK", stdDict, null);
-			return reply;
+			return new RtspResponse(200, "OK", stdDict, null);
 		}
 
 		private RtspResponse ResponseForFlush(RtspRequest request, Dictionary<string, string> stdDict)
 		{
 			mDelegate.RTSPRequestFlush();
-			RtspResponse reply = new RtspResponse(200, "OK", stdDict, null);
-			return reply;
+			return new RtspResponse(200, "OK", stdDict, null);
 		}
 
 		private RtspResponse ResponseForSetPListMetadataRequest(RtspRequest request, Dictionary<string, string> stdDict)
 		{
 			bool goodData = false;
-			string body = Encoding.UTF8.GetString(request.Body);
 			PLDictionary dict = null;
 			try
 			{
@@ -371,8 +367,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 		private static RtspResponse UnauthorizedResponse(RtspRequest request)
 		{
 			var headers = RtspAuthorizer.GenerateUnauthorizedHeaders();
-			var reply	= new RtspResponse(401, "Unauthorized", headers, null);
-			return reply;
+			return new RtspResponse(401, "Unauthorized", headers, null);
 		}
 
 		#region Events
@@ -406,7 +401,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
-				((IDisposable)mStopEvent).Dispose();
+				mStopEvent.Dispose();
 		}
 
 		~RtspConnection() {

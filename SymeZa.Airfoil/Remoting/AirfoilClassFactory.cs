@@ -73,7 +73,7 @@ namespace SymeZa.Airfoil.Remoting
 			// MULTIPLEUSE lets COM hand this factory to every client, so a later activation
 			// connects to this running server instead of starting a new one. SUSPENDED keeps the
 			// class hidden until ResumeClassObject is called.
-			int hr = Win32COM.CoRegisterClassObject(ref iid, this, Win32COM.CLSCTX.CLSCTX_LOCAL_SERVER, (Win32COM.REGCLS)(Win32COM.REGCLS.MULTIPLEUSE | (suspended ? Win32COM.REGCLS.SUSPENDED : (Win32COM.REGCLS)0)), out mRegid);
+			int hr = Win32COM.CoRegisterClassObject(ref iid, this, Win32COM.CLSCTX.CLSCTX_LOCAL_SERVER, Win32COM.REGCLS.MULTIPLEUSE | (suspended ? Win32COM.REGCLS.SUSPENDED : (Win32COM.REGCLS)0), out mRegid);
 			if(hr != 0)
 				Marshal.ThrowExceptionForHR(hr);
 		}

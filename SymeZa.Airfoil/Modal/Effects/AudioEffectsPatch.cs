@@ -140,7 +140,7 @@ namespace SymeZa.Airfoil.Modal.Effects
         /// </summary>
         private float[][] ShortBufferToFloatBuffer(short[] buffer)
         {
-            float divisor = 1f / 32767f;
+            float divisor = 1f / Int16.MaxValue;
             int bufferSize = buffer.Length / 2;
 
             float[][] result = new float[2][] { new float[bufferSize], new float[bufferSize] };
@@ -158,7 +158,7 @@ namespace SymeZa.Airfoil.Modal.Effects
 
         private short[] FloatBufferToShortBuffer(float[][] buffer)
         {
-            float maxShortFloat = (float)Int16.MaxValue;
+            float maxShortFloat = Int16.MaxValue;
             short maxShort = Int16.MaxValue;
             // Negative clipping stops at -32767 rather than -32768, so the output stays symmetric
             // with the scale of 32767.
@@ -189,7 +189,7 @@ namespace SymeZa.Airfoil.Modal.Effects
         // into the floating point format used by the FX system & vice-versa
         private float[][] ShortAsByteBufferToFloatBuffer(byte[] buffer)
         {
-            float divisor = 1f / 32767f;
+            float divisor = 1f / Int16.MaxValue;
 
             // Four bytes make one stereo frame: left low, left high, right low, right high. A
             // buffer of 10 bytes gives 2 frames, and the 2 leftover bytes are ignored.
