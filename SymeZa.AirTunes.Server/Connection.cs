@@ -229,7 +229,7 @@ namespace SymeZa.AirTunes.Server
 	}
 
 
-	private void HealthWatcher_HealthChanged(ConnectionHealthWatcher connectionHealth)
+	private void HealthWatcher_HealthChanged(ConnectionHealthWatcher watcher)
 	{
 		// Once audio has started, whichever watcher reports the higher ConnectionHealth value
 		// decides; before the first audio packet only the general watcher counts. HealthChanged is

@@ -13,7 +13,7 @@ namespace SymeZa.AirTunes.Server
 		Dead = 2
 	}
 
-	internal delegate void HealthWatcherHealthChanged( ConnectionHealthWatcher connectionHealth );
+	internal delegate void HealthWatcherHealthChanged( ConnectionHealthWatcher watcher );
 
 	/// <summary>
 	/// Turns the time since the last packet into a health: unhappy after one interval without

@@ -7,11 +7,11 @@ namespace SymeZa.AirTunes.Client.IPNetworking {
 	//	Used for reading a stream line by line
 	class StreamLineReader {
 
+		NetworkStream mStream;
 		/// <summary>
 		/// Holds bytes received but not yet returned; null rather than empty when nothing is
 		/// pending.
 		/// </summary>
-		NetworkStream mStream;
 		byte[] mBuffer;
 		SyncCloseSignaler mCloseSignaler;
 

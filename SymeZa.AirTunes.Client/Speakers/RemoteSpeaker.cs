@@ -125,12 +125,12 @@ namespace SymeZa.AirTunes.Client.Speakers
                 // Its value is not examined.
                 if (this.RemoteMachineIdentifier.Contains("Win32") || this.RemoteMachineIdentifier.Contains("Linux"))
                 {
-                    TxtRecordItem rav = this.TxtRecord("raver");
-                    bool hasRavalue = false;
-                    if (rav != null)
-                        hasRavalue = true;
+                    TxtRecordItem raverRecord = this.TxtRecord("raver");
+                    bool hasRaver = false;
+                    if (raverRecord != null)
+                        hasRaver = true;
 
-                    if (!hasRavalue)
+                    if (!hasRaver)
                     {
                         SpeakerException error = new OldAfsSpeakerException(this);
                         OnSpeakerDidReceiveError(error);
@@ -246,9 +246,9 @@ namespace SymeZa.AirTunes.Client.Speakers
                     return false;
                 }
 
-                string rast_val = rast.ValueString;
+                string rastValue = rast.ValueString;
                 // The comparison ignores case.
-                return rast_val.Equals("AFS", StringComparison.OrdinalIgnoreCase);
+                return rastValue.Equals("AFS", StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -293,23 +293,23 @@ namespace SymeZa.AirTunes.Client.Speakers
 
         string RemoteMachineIdentifier {
             get {
-                string MID = null;
+                string machineIdentifier = null;
 
                 if (IsAFS)
                 {
                     TxtRecordItem ramachItem = TxtRecord("ramach");
                     if (ramachItem != null)
                     {
-                        MID = ramachItem.ValueString;
+                        machineIdentifier = ramachItem.ValueString;
                     }
                 }
 
-                if (MID == null)
+                if (machineIdentifier == null)
                 {
-                    MID = HardwareIconType;
+                    machineIdentifier = HardwareIconType;
                 }
 
-                return MID;
+                return machineIdentifier;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
-using System.Collections.Generic;using System.Text;
+using System.Collections.Generic;
+using System.Text;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 

@@ -213,17 +213,17 @@ namespace SymeZa.Airfoil.Modal.Effects
 				bufferRightOutput = System.Runtime.InteropServices.Marshal.AllocHGlobal(4 * buffer[1].Length);
 
 				//setup marshaling
-				IntPtr[] inChannel1 = new IntPtr[2]
+				IntPtr[] inChannels = new IntPtr[2]
 				{
 					bufferLeft, bufferRight
 				};
-				IntPtr[] outChannel1 = new IntPtr[2]
+				IntPtr[] outChannels = new IntPtr[2]
 				{
 					bufferLeftOutput, bufferRightOutput 
 				};
 
 				//process audio w/ native code
-				mProcess(mEffects4fx, inChannel1, outChannel1, buffer[0].Length);
+				mProcess(mEffects4fx, inChannels, outChannels, buffer[0].Length);
 
 				//copy marshaled output back to audio
 				System.Runtime.InteropServices.Marshal.Copy(bufferLeftOutput, buffer[0], 0, buffer[0].Length);
