@@ -29,7 +29,7 @@ namespace SymeZa.AirTunes.Client.Rtp
 			get
 			{
 				byte[] data = new byte[kRTPSyncPacketSize];
-				Array.Copy(mRTPHeader.PacketData, 0, data, 0, 4);
+				Array.Copy(mRTPHeader.PacketData, 0, data, 0, RtpHeader.kRTPHeaderSize);
 				Endian.PutBEUInt32(data, 4, NowTimestamp);
 				Endian.PutBEUInt32(data, 8, CurrentTime.Integer);
 				Endian.PutBEUInt32(data, 12, CurrentTime.Fraction);
@@ -85,7 +85,7 @@ namespace SymeZa.AirTunes.Client.Rtp
 			get
 			{
 				byte[] data = new byte[kRTPResendPacketSize];
-				Array.Copy(mRTPHeader.PacketData, 0, data, 0, 4);
+				Array.Copy(mRTPHeader.PacketData, 0, data, 0, RtpHeader.kRTPHeaderSize);
 				data[4] = (byte)(MissedSeqNum >> 8);
 				data[5] = (byte)MissedSeqNum;
 				data[6] = (byte)(Count >> 8);

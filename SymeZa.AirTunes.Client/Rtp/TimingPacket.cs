@@ -68,7 +68,7 @@ namespace SymeZa.AirTunes.Client.Rtp
 				Byte[] rtpHeaderData = mRTPHeader.PacketData;
 				// Only the first 4 bytes of the header are carried; the timing fields start at
 				// offset 4.
-				Array.Copy(rtpHeaderData, 0, packetData, 0, 4);
+				Array.Copy(rtpHeaderData, 0, packetData, 0, RtpHeader.kRTPHeaderSize);
 
 				Byte[] timestamp = BitConverter.GetBytes(mTimestamp);
 				Endian.LEArray(timestamp);
